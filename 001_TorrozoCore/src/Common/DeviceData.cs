@@ -1,0 +1,7 @@
+namespace Torrozo.Core.Common.DeviceData
+{
+    public enum AITPumpOperation
+    {
+        Pump_down,
+    }
+}
