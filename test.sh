@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds Triton160.sln and runs the tests under Mono, with the MES stand-in of stubs/ running.
+# Builds Triton160.sln and runs the tests under Mono, with the MES and PLC stand-ins of stubs/ running.
 set -euo pipefail
 cd "$(dirname "$0")"
 
@@ -12,6 +12,8 @@ dotnet build Triton160.sln -nologo -v q
 
 python3 stubs/mes/mes_server.py 18080 2>/dev/null &
 stubs=$!
+python3 stubs/plc/plc_server.py 002_Torrozo/Config/_ioDefineTriton160.xml &
+stubs="$stubs $!"
 trap 'kill $stubs 2>/dev/null || true' EXIT
 sleep 1
 

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using Newtonsoft.Json.Linq;
+using System.Threading;
+using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
 
@@ -18,6 +20,7 @@ namespace Triton160.Tests
 
         static TestEnv()
         {
+            Singleton<LogManager>.Instance.Initialize();
             Singleton<SCManager>.Instance.Initialize();
         }
 
@@ -39,6 +42,21 @@ namespace Triton160.Tests
             if (!File.Exists(file))
                 return new List<JObject>();
             return File.ReadAllLines(file).Select(JObject.Parse).Where(x => (string)x["kind"] == kind).Select(x => (JObject)x["record"]).ToList();
+        }
+
+        /// <summary>
+        /// Waits up to the timeout for the condition; true when it came.
+        /// </summary>
+        public static bool WaitFor(Func<bool> condition, int timeoutMs = 10000)
+        {
+            var end = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                    return false;
+                Thread.Sleep(20);
+            }
+            return true;
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Torrozo.Core.Util;
 
 namespace Torrozo.Core.RT.IOCore
 {
@@ -13,7 +14,8 @@ namespace Torrozo.Core.RT.IOCore
     }
 
     /// <summary>
-    /// The I/O table, filled by IOGroupManager from the I/O define file.
+    /// The I/O table, filled by IOGroupManager from the I/O define file. Outputs are written
+    /// through SetDO / SetAO, which reach the PLC.
     /// </summary>
     public static class IO
     {
@@ -21,5 +23,9 @@ namespace Torrozo.Core.RT.IOCore
         public static Dictionary<string, IoItem<bool>> DO { get; } = new Dictionary<string, IoItem<bool>>();
         public static Dictionary<string, IoItem<double>> AI { get; } = new Dictionary<string, IoItem<double>>();
         public static Dictionary<string, IoItem<double>> AO { get; } = new Dictionary<string, IoItem<double>>();
+
+        public static bool SetDO(string name, bool value, out string reason) => Singleton<IOGroupManager>.Instance.WriteDO(name, value, out reason);
+
+        public static bool SetAO(string name, double value) => Singleton<IOGroupManager>.Instance.WriteAO(name, value);
     }
 }
