@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Builds Triton160.sln and runs the tests under Mono, with the MES and PLC stand-ins of stubs/ running.
+# Starts the local PostgreSQL, builds Triton160.sln and runs the tests under Mono, with the MES and PLC
+# stand-ins of stubs/ running.
 set -euo pipefail
 cd "$(dirname "$0")"
 
@@ -7,6 +8,13 @@ if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel xvfb xauth >/dev/null
 fi
+
+if ! command -v pg_ctlcluster >/dev/null; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql >/dev/null
+fi
+pg_ctlcluster 15 main start >/dev/null 2>&1 || pg_ctlcluster 15 main status >/dev/null
+runuser -u postgres -- psql -qc "ALTER USER postgres PASSWORD 'postgres'"
 
 dotnet build Triton160.sln -nologo -v q
 

@@ -1,5 +1,8 @@
 using System.Collections.Generic;
-using System.IO;
+using System.Configuration;
+using Torrozo.Core.RT.DBCore;
+using Torrozo.Core.RT.Event;
+using Torrozo.Core.RT.Job;
 using Torrozo.Common.Util;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.IOCore;
@@ -17,6 +20,23 @@ namespace Triton160.Tests
     {
         private static readonly object Locker = new object();
         private static bool _io;
+        private static bool _db;
+
+        public static string ConnectionString => ConfigurationManager.OpenExeConfiguration(typeof(DeviceModel).Assembly.Location).ConnectionStrings.ConnectionStrings["PostgreSQL"].ConnectionString;
+
+        public static void StartDb()
+        {
+            lock (Locker)
+            {
+                if (_db)
+                    return;
+                TestEnv.Init();
+                Singleton<DatabaseManager>.Instance.Initialize(ConnectionString, "triton160db", PathManager.GetCfgDir() + "SqlUpdate.sql");
+                Singleton<EventManager>.Instance.Initialize(PathManager.GetCfgDir() + "EventDefine.xml", true, true, false, PathManager.GetCfgDir() + "RtEventDefine.xml");
+                Singleton<JobManager>.Instance.Initialize();
+                _db = true;
+            }
+        }
 
         public static void StartIo()
         {
@@ -24,7 +44,7 @@ namespace Triton160.Tests
             {
                 if (_io)
                     return;
-                TestEnv.Init();
+                StartDb();
                 Singleton<OperationManager>.Instance.Initialize();
                 Singleton<DataManager>.Instance.Initialize();
                 Singleton<IOGroupManager>.Instance.Initialize(

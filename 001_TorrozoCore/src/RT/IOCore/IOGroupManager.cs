@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
+using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.Log;
 
 namespace Torrozo.Core.RT.IOCore
@@ -79,7 +80,7 @@ namespace Torrozo.Core.RT.IOCore
                 if (broken != null)
                 {
                     reason = $"Interlock: {interlock.Tip} ({broken.Name} is not {broken.Value})";
-                    LOG.Info(reason);
+                    EV.PostMessage("System", EventEnum.InterlockRefused, reason);
                     return false;
                 }
             }
