@@ -13,7 +13,7 @@ namespace Triton160.Tests
     [Collection("RT")]
     public class DeviceTests
     {
-        public DeviceTests() => Rt.StartIo();
+        public DeviceTests() => Rt.Start();
 
         [Fact]
         public void ValveCommand_ReachesThePlc_AndItsFeedbackComesBack()

@@ -7,6 +7,7 @@ using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.Fsm;
 using Torrozo.Core.RT.Job;
 using Torrozo.Core.RT.Recipe;
+using Torrozo.Core.RT.Routine;
 using Torrozo.Core.RT.RecipeCenter;
 using Torrozo.Core.Util;
 using Torrozo.Triton160.RT;
@@ -66,7 +67,7 @@ namespace Triton160.Tests
     [Collection("RT")]
     public class FrameworkTests
     {
-        public FrameworkTests() => Rt.StartIo();
+        public FrameworkTests() => Rt.Start();
 
         [Fact]
         public void AlarmEvent_ReachesOnAlarmEvent_AndIsKeptInTheDatabase()
@@ -83,7 +84,7 @@ namespace Triton160.Tests
             finally
             {
                 Singleton<EventManager>.Instance.OnAlarmEvent -= handler;
-                EV.ClearAlarmEvent();
+                Rt.Reset();
             }
 
             Assert.Equal(text, raised.Description);

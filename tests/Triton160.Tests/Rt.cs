@@ -1,62 +1,62 @@
-using System.Collections.Generic;
-using System.Configuration;
-using Torrozo.Core.RT.DBCore;
-using Torrozo.Core.RT.Event;
-using Torrozo.Core.RT.Job;
-using Torrozo.Common.Util;
+using System;
+using System.Linq;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.IOCore;
 using Torrozo.Core.RT.OperationCenter;
-using Torrozo.Core.Util;
-using Torrozo.Triton160.RT.Device;
+using Torrozo.RT;
+using Torrozo.Triton160.Common;
 using Xunit;
 
 namespace Triton160.Tests
 {
     /// <summary>
-    /// The RT's managers, started once for the tests that share the PLC stand-in.
+    /// The RT started once, as the program starts it, for the tests that share the PLC stand-in.
     /// </summary>
     public static class Rt
     {
         private static readonly object Locker = new object();
-        private static bool _io;
-        private static bool _db;
+        private static object _application;
 
-        public static string ConnectionString => ConfigurationManager.OpenExeConfiguration(typeof(DeviceModel).Assembly.Location).ConnectionStrings.ConnectionStrings["PostgreSQL"].ConnectionString;
-
-        public static void StartDb()
+        public static void Start()
         {
             lock (Locker)
             {
-                if (_db)
+                if (_application != null)
                     return;
                 TestEnv.Init();
-                Singleton<DatabaseManager>.Instance.Initialize(ConnectionString, "triton160db", PathManager.GetCfgDir() + "SqlUpdate.sql");
-                Singleton<EventManager>.Instance.Initialize(PathManager.GetCfgDir() + "EventDefine.xml", true, true, false, PathManager.GetCfgDir() + "RtEventDefine.xml");
-                Singleton<JobManager>.Instance.Initialize();
-                _db = true;
+                _application = Activator.CreateInstance(typeof(RTEntity).Assembly.GetType("Torrozo.RT.RtApplication"), true);
+                Assert.True(TestEnv.WaitFor(() => IO.AI["AI_Chamber_real_pressure_fb_"].Value > 0), "the PLC stand-in does not answer");
+                Assert.True(TestEnv.WaitFor(() => State == PMState.IDLE));
             }
         }
 
-        public static void StartIo()
+        public static PMState State => (PMState)(int)DATA.Poll("PM.State");
+
+        public static bool Do(TritonOperation operation, params object[] args) => OP.DoOperation(operation.ToString(), args);
+
+        /// <summary>
+        /// Runs the operation and waits for the chamber to pass through the state (which it skips
+        /// when there is nothing to do) and come back to IDLE, calling the watch on the way.
+        /// </summary>
+        public static void Run(PMState busy, TritonOperation operation, params object[] args) => Run(busy, () => { }, operation, args);
+
+        public static void Run(PMState busy, Action watch, TritonOperation operation, params object[] args)
         {
-            lock (Locker)
-            {
-                if (_io)
-                    return;
-                StartDb();
-                Singleton<OperationManager>.Instance.Initialize();
-                Singleton<DataManager>.Instance.Initialize();
-                Singleton<IOGroupManager>.Instance.Initialize(
-                    new Dictionary<string, string> { { "local", PathManager.GetCfgDir() + "_ioDefineTriton160.xml" } },
-                    PathManager.GetCfgDir() + "Interlock.triton160.xml",
-                    new Dictionary<string, int[]> { { "local", new[] { 20, 0, 2000, 1000 } } },
-                    new List<string>());
-                Singleton<DeviceManager>.Instance.Initialize(PathManager.GetCfgDir() + "DeviceModel.Hz.xml", "Triton160");
-                Assert.True(TestEnv.WaitFor(() => IO.AI["AI_Chamber_real_pressure_fb_"].Value > 0), "the PLC stand-in does not answer");
-                _io = true;
-            }
+            Assert.True(Do(operation, args), operation + " refused");
+            TestEnv.WaitFor(() => { watch(); return State == busy; }, 1000);
+            Assert.True(TestEnv.WaitFor(() => { watch(); return State == PMState.IDLE; }, 60000), $"{operation}: {State}");
         }
+
+        /// <summary>
+        /// Resets an alarm and waits for IDLE.
+        /// </summary>
+        public static void Reset()
+        {
+            Assert.True(Do(TritonOperation.OP_INVOKE));
+            Assert.True(TestEnv.WaitFor(() => State == PMState.IDLE));
+        }
+
+        public static void PumpDown() => Run(PMState.PUMP, TritonOperation.OP_DOWN);
     }
 
     [CollectionDefinition("RT", DisableParallelization = true)]

@@ -28,6 +28,7 @@ namespace Torrozo.Core.RT.DBCore
                 }
             }
             builder.Database = dbName;
+            builder.Enlist = false;
             DB.ConnectionString = builder.ConnectionString;
             DB.Execute(File.ReadAllText(sqlScriptFile));
         }

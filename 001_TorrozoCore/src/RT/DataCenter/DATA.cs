@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using Torrozo.Core.RT.Log;
 
 namespace Torrozo.Core.RT.DataCenter
@@ -21,6 +22,8 @@ namespace Torrozo.Core.RT.DataCenter
         public static void Subscribe(string module, string name, Func<object> getter) => Subscribe($"{module}.{name}", getter);
 
         public static void Subscribe(string key, Func<object> getter) => _getters[key] = getter;
+
+        public static IEnumerable<string> Keys => _getters.Keys;
 
         /// <summary>
         /// The key's value now, or null for a key nobody publishes or a getter that fails.

@@ -2,18 +2,11 @@ using System;
 using System.Collections.Generic;
 using Torrozo.Core.RT.DBCore;
 using Torrozo.Core.RT.Log;
+using Torrozo.Core.RT.Routine;
 using Torrozo.Core.Util;
 
 namespace Torrozo.Core.RT.Job
 {
-    public enum JobStatus
-    {
-        Created,
-        Processing,
-        Completed,
-        Aborted,
-    }
-
     /// <summary>
     /// One recipe run. Its result and end time are kept in process_data as they change.
     /// </summary>

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Torrozo.Core.RT.DataCollection;
+using Torrozo.Core.RT.Device.Unit;
 using Torrozo.Core.RT.Recipe;
 using Torrozo.Core.RT.RecipeCenter;
 using Torrozo.Triton160.RT.Device;
@@ -38,7 +39,7 @@ namespace Torrozo.Triton160.RT
         public IEnumerable<string> GetKeys()
         {
             return new[] { "PM.State", "PM.RecipeRunningName", "PM.RecipeStep" }
-                .Concat(DeviceModel.Devices.Where(d => d != DeviceModel.PlcDateTime).Select(d => "Device.System." + d.Name));
+                .Concat(IoDevice.All.Where(d => d != DeviceModel.PlcDateTime).Select(d => "Device.System." + d.Name));
         }
 
         public int PeriodMs => 1000;

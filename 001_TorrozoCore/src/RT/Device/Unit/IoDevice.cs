@@ -18,10 +18,16 @@ namespace Torrozo.Core.RT.Device.Unit
 
         public Dictionary<string, Func<int, object[], bool>> Operations { get; } = new Dictionary<string, Func<int, object[], bool>>();
 
+        /// <summary>
+        /// Every device built, in the order of the device model file.
+        /// </summary>
+        public static List<IoDevice> All { get; } = new List<IoDevice>();
+
         protected IoDevice(XElement node)
         {
             Node = node;
             Name = (string)node.Attribute("id");
+            All.Add(this);
         }
 
         /// <summary>

@@ -36,8 +36,6 @@ namespace Torrozo.Triton160.RT.Device
         public static IoPlcClock PlcDateTime { get; set; }
 
         public static IoMfc[] Mfcs => new[] { MfcGas1, MfcGas2, MfcGas3, MfcGas4, MfcGas5 };
-
-        public static List<IoDevice> Devices { get; } = new List<IoDevice>();
     }
 
     /// <summary>
@@ -96,7 +94,6 @@ namespace Torrozo.Triton160.RT.Device
                 var model = (string)node.Attribute("model");
                 if (model != null)
                     typeof(DeviceModel).GetProperty(model).SetValue(null, device);
-                DeviceModel.Devices.Add(device);
                 DEVICE.Register(device);
                 DATA.Subscribe($"Device.System.{device.Name}", () => device.DeviceData);
             }

@@ -19,7 +19,6 @@ using Torrozo.RT.FactoryAutomation;
 using Torrozo.RT.Properties;
 using Torrozo.Triton160.Common;
 using Torrozo.Triton160.RT.Device;
-using Torrozo.Triton160.RT.Module.Alarm;
 using Torrozo.Triton160.RT.Routine.PM;
 using Torrozo.Triton160.RT.Routine.Process;
 
@@ -89,6 +88,8 @@ namespace Torrozo.Triton160.RT.Module
         /// code for INIT, so the first poll during INIT raises no change event.
         /// </summary>
         private int _preEquipmentState;
+
+        public static PMEntity Instance => Singleton<PMEntity>.Instance;
 
         public string Name { get; set; }
 
@@ -450,7 +451,7 @@ namespace Torrozo.Triton160.RT.Module
         /// from the current state, and the extra cases apply tighter state rules on top. The reason
         /// text is filled in on refusal.
         /// </summary>
-        public bool Check(int msg, out string reason, params object[] args)
+        public override bool Check(int msg, out string reason, params object[] args)
         {
             bool ret = true;
 

@@ -1,6 +1,6 @@
 using System;
 using Torrozo.Core.RT.DBCore;
-using Torrozo.Core.RT.Job;
+using Torrozo.Core.RT.Routine;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.Util;
 

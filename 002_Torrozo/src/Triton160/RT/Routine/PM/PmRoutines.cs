@@ -1,0 +1,234 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Torrozo.Core.RT.Device.Unit;
+using Torrozo.Core.RT.Event;
+using Torrozo.Core.RT.Routine;
+using Torrozo.Core.RT.SCCore;
+using Torrozo.Core.Util;
+using Torrozo.Triton160.RT.Device;
+using Torrozo.Triton160.RT.Module;
+
+namespace Torrozo.Triton160.RT.Routine.PM
+{
+    /// <summary>
+    /// The chamber's steps that the routines share. Pressures are in mTorr.
+    /// </summary>
+    public class PmRoutine : SeqenecRoutine
+    {
+        protected const double VentPressure = 750000;
+        protected const double PurgePressure = 1000;
+        protected const int PurgeCycles = 2;
+
+        public PmRoutine(string module, string name)
+        {
+            Module = module;
+            Name = name;
+        }
+
+        protected static double Pressure => DeviceModel.ChamberPressure.Value;
+
+        protected static bool IsPumped => DeviceModel.MainPump.IsRunning && DeviceModel.ValveChamberPumping.Status;
+
+        protected static IoValve[] GasValves => new[] { DeviceModel.ValveMfc1, DeviceModel.ValveMfc2, DeviceModel.ValveMfc3, DeviceModel.ValveMfc4, DeviceModel.ValveMfc5 };
+
+        protected static Step Valve(IoValve valve, bool open) => Do($"{(open ? "open" : "close")} {valve.Name}", () => valve.TurnValve(open, out _), () => valve.Status == open);
+
+        protected static Step Pump(bool on) => Do($"main pump {(on ? "on" : "off")}", () => DeviceModel.MainPump.SetPump(on, out _), () => DeviceModel.MainPump.IsRunning == on);
+
+        protected static Step RfOff() => Do("RF off", () => DeviceModel.Rf.Enable(false), () => !DeviceModel.Rf.IsRfOn);
+
+        /// <summary>
+        /// Down to System_PumpBasePressure within System_PumpTimeLimit seconds.
+        /// </summary>
+        protected static IEnumerable<Step> PumpDown()
+        {
+            var basePressure = SC.GetValue<double>("System_PumpBasePressure");
+            return new[]
+            {
+                Valve(DeviceModel.ValveVent, false), Pump(true), Valve(DeviceModel.ValveChamberPumping, true),
+                Do("pump down to base pressure", () => true, () => Pressure <= basePressure, SC.GetValue<double>("System_PumpTimeLimit") * 1000),
+            };
+        }
+
+        protected static IEnumerable<Step> StopGas()
+        {
+            return new[] { Do("gas off", () => DeviceModel.Mfcs.All(m => m.Ramp(0, 0)), () => DeviceModel.Mfcs.All(m => m.FeedBack < 1), 10000) }
+                .Concat(GasValves.Select(v => Valve(v, false))).Concat(new[] { Valve(DeviceModel.ValveProcessGasFinal, false) });
+        }
+
+        /// <summary>
+        /// Pumped down, then PurgeCycles times: fill with purge gas to PurgePressure and pump back down.
+        /// </summary>
+        protected static IEnumerable<Step> CyclePurge()
+        {
+            var steps = PumpDown().ToList();
+            var pumpBack = steps.Last();
+            for (int i = 0; i < PurgeCycles; i++)
+                steps.AddRange(new[]
+                {
+                    Valve(DeviceModel.ValveChamberPumping, false), Valve(DeviceModel.ValveChamberPurge, true),
+                    Do("purge", () => true, () => Pressure >= PurgePressure, 30000),
+                    Valve(DeviceModel.ValveChamberPurge, false), Valve(DeviceModel.ValveChamberPumping, true), pumpBack,
+                });
+            return steps;
+        }
+
+        protected static double Number(object value) => Convert.ToDouble(value, CultureInfo.InvariantCulture);
+    }
+
+    public class VentRountine : PmRoutine
+    {
+        public VentRountine(string module, string name) : base(module, name)
+        {
+        }
+
+        public Result Start(params object[] objs)
+        {
+            return Run(StopGas().Concat(new[]
+            {
+                RfOff(), Valve(DeviceModel.ValveChamberPumping, false), Do("open vent valve", () => DeviceModel.ValveVent.TurnValve(true, out _)),
+                Do("vent to atmosphere", () => true, () => Pressure >= VentPressure, 120000), Valve(DeviceModel.ValveVent, false),
+            }));
+        }
+
+        public override Result Abort()
+        {
+            base.Abort();
+            return DeviceModel.ValveVent.TurnValve(false, out _) ? Result.DONE : Result.FAIL;
+        }
+    }
+
+    public class PumpDownRoutine : PmRoutine
+    {
+        public PumpDownRoutine(string module, string name) : base(module, name)
+        {
+        }
+
+        public Result Start(params object[] objs) => Run(PumpDown());
+
+        public override Result Abort()
+        {
+            base.Abort();
+            return DeviceModel.ValveChamberPumping.TurnValve(false, out _) ? Result.DONE : Result.FAIL;
+        }
+    }
+
+    public class StopPumpRoutine : PmRoutine
+    {
+        public StopPumpRoutine(string module, string name) : base(module, name)
+        {
+        }
+
+        public Result Start(params object[] objs) => Run(new[] { Valve(DeviceModel.ValveChamberPumping, false), Pump(false) });
+    }
+
+    /// <summary>
+    /// Flows MFC1..5 at the given setpoints (keeps them with none given) into the pumped chamber
+    /// until each flow is within 2 % of its full scale.
+    /// </summary>
+    public class GasFlowRoutine : PmRoutine
+    {
+        public GasFlowRoutine(string module, string name) : base(module, name)
+        {
+        }
+
+        public Result Start(params object[] objs)
+        {
+            var mfcs = DeviceModel.Mfcs;
+            return Run(new[]
+            {
+                Do("chamber pumped", () => IsPumped),
+                Do("set flows", () => Enumerable.Range(0, Math.Min(objs.Length, mfcs.Length)).All(i => mfcs[i].Ramp(Number(objs[i]), 0))),
+            }.Concat(Enumerable.Range(0, mfcs.Length).Select(i => Do($"{GasValves[i].Name} follows {mfcs[i].Name}", () => GasValves[i].TurnValve(mfcs[i].SetPoint > 0, out _), () => GasValves[i].Status == mfcs[i].SetPoint > 0)))
+            .Concat(new[]
+            {
+                Do("open final gas valve", () => DeviceModel.ValveProcessGasFinal.TurnValve(mfcs.Any(m => m.SetPoint > 0), out _)),
+                Do("flow stable", () => true, () => mfcs.All(m => Math.Abs(m.FeedBack - m.SetPoint) <= 0.02 * m.Scale), 30000),
+            }));
+        }
+
+        public override Result Abort()
+        {
+            base.Abort();
+            return Run(StopGas());
+        }
+    }
+
+    public class StopGasFlowRoutine : PmRoutine
+    {
+        public StopGasFlowRoutine(string module, string name) : base(module, name)
+        {
+        }
+
+        public Result Start(params object[] objs) => Run(StopGas());
+    }
+
+    /// <summary>
+    /// RF on for the given seconds at the power already set, then off.
+    /// </summary>
+    public class RfPowerRoutine : PmRoutine
+    {
+        public RfPowerRoutine(string module, string name) : base(module, name)
+        {
+        }
+
+        public Result Start(params object[] objs)
+        {
+            var seconds = Number(objs[0]);
+            return Run(new[] { Do("RF on", () => DeviceModel.Rf.Enable(true), () => DeviceModel.Rf.IsRfOn), Wait("RF power on time", seconds * 1000), RfOff() });
+        }
+
+        public void AbortRf() => DeviceModel.Rf.Enable(false);
+    }
+
+    public class CyclePurgeRoutine : PmRoutine
+    {
+        public CyclePurgeRoutine(string module, string name) : base(module, name)
+        {
+        }
+
+        public Result Start(params object[] objs) => Run(CyclePurge());
+
+        public override Result Abort()
+        {
+            base.Abort();
+            return DeviceModel.ValveChamberPurge.TurnValve(false, out _) ? Result.DONE : Result.FAIL;
+        }
+    }
+
+    /// <summary>
+    /// Pumps down, closes the chamber for the given seconds (60 by default) and keeps the pressure
+    /// rise as the leak rate in mTorr/min.
+    /// </summary>
+    public class LeakCheckRoutine : PmRoutine
+    {
+        private double _beginPressure;
+
+        public LeakCheckRoutine(string module, string name) : base(module, name)
+        {
+        }
+
+        public string LastResultId { get; private set; }
+
+        public Result Start(params object[] objs)
+        {
+            var seconds = objs.Length > 0 ? (int)Number(objs[0]) : 60;
+            return Run(PumpDown().Concat(new[]
+            {
+                Valve(DeviceModel.ValveChamberPumping, false),
+                Do("hold", () => { _beginPressure = Pressure; return true; }, null, seconds * 1000),
+                Do("keep leak rate", () =>
+                {
+                    var rate = (Pressure - _beginPressure) / (seconds / 60.0);
+                    LastResultId = Singleton<LeakCheckResultManager>.Instance.Save(_beginPressure, Pressure, rate, seconds, "Succeed");
+                    EV.PostMessage(Module, EventEnum.DefaultInformation, $"leak rate {rate:F2} mTorr/min");
+                    return true;
+                }),
+            }));
+        }
+
+        public void AbortLeakCheck() => Abort();
+    }
+}
