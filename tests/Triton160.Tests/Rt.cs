@@ -10,7 +10,8 @@ using Xunit;
 namespace Triton160.Tests
 {
     /// <summary>
-    /// The RT started once, as the program starts it, for the tests that share the PLC stand-in.
+    /// The RT started once, as the program starts it, for the tests that share the PLC stand-in;
+    /// each test starts with the chamber IDLE.
     /// </summary>
     public static class Rt
     {
@@ -22,7 +23,16 @@ namespace Triton160.Tests
             lock (Locker)
             {
                 if (_application != null)
+                {
+                    if (State != PMState.IDLE)
+                    {
+                        Do(TritonOperation.OP_RECIPE_ABORT);
+                        Do(TritonOperation.OP_ABORT);
+                        Do(TritonOperation.OP_INVOKE);
+                        TestEnv.WaitFor(() => State == PMState.IDLE, 30000);
+                    }
                     return;
+                }
                 TestEnv.Init();
                 _application = Activator.CreateInstance(typeof(RTEntity).Assembly.GetType("Torrozo.RT.RtApplication"), true);
                 Assert.True(TestEnv.WaitFor(() => IO.AI["AI_Chamber_real_pressure_fb_"].Value > 0), "the PLC stand-in does not answer");

@@ -43,7 +43,14 @@ namespace Torrozo.Core.RT.Log
                     _day = now.ToString("yyyyMMdd");
                     _writer = new StreamWriter(Path.Combine("Logs", "log" + _day + ".txt"), true) { AutoFlush = true };
                 }
-                _writer.WriteLine("{0:HH:mm:ss.fff} [{1}] {2}", now, level, message);
+                try
+                {
+                    _writer.WriteLine("{0:HH:mm:ss.fff} [{1}] {2}", now, level, message);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The file is closed once the program is ending.
+                }
             }
         }
     }

@@ -83,7 +83,8 @@ namespace Torrozo.Core.RT.Routine
         protected static Step Wait(string name, double ms) => Do(name, () => true, null, ms);
 
         /// <summary>
-        /// Starts the steps and runs as far as they go now.
+        /// Starts the steps and runs as far as they go now. A start that did not fail answers RUN:
+        /// completion is for Monitor to report.
         /// </summary>
         protected Result Run(IEnumerable<Step> steps)
         {
@@ -91,7 +92,8 @@ namespace Torrozo.Core.RT.Routine
             _index = 0;
             _actionDone = false;
             _result = Result.RUN;
-            return Monitor();
+            var result = Monitor();
+            return result == Result.DONE ? Result.RUN : result;
         }
 
         public Result Monitor()
