@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.ServiceModel;
 using Torrozo.Core.Common.DeviceData;
 using Torrozo.Core.RT.Log;
@@ -15,32 +16,68 @@ namespace Torrozo.Core.WCF
         bool DoOperation(string operationName, params object[] args);
     }
 
+    /// <summary>
+    /// Published values travel in this box: Mono's WCF finds the device data types through its
+    /// [KnownType]s, and reads no ServiceKnownType.
+    /// </summary>
+    [DataContract]
+    [KnownType(typeof(AITValveData))]
+    [KnownType(typeof(AITMfcData))]
+    [KnownType(typeof(AITRfData))]
+    [KnownType(typeof(AITPumpData))]
+    [KnownType(typeof(AITBoostPumpData))]
+    [KnownType(typeof(AITThrottleValveData))]
+    [KnownType(typeof(AITPressureMeterData))]
+    [KnownType(typeof(AITSensorData))]
+    [KnownType(typeof(List<string>))]
+    public class DataBox
+    {
+        [DataMember]
+        public object Value { get; set; }
+
+        [DataMember]
+        public object[] Values { get; set; }
+    }
+
     [ServiceContract]
-    [ServiceKnownType(typeof(AITValveData))]
-    [ServiceKnownType(typeof(AITMfcData))]
-    [ServiceKnownType(typeof(AITRfData))]
-    [ServiceKnownType(typeof(AITPumpData))]
-    [ServiceKnownType(typeof(AITBoostPumpData))]
-    [ServiceKnownType(typeof(AITThrottleValveData))]
-    [ServiceKnownType(typeof(AITPressureMeterData))]
-    [ServiceKnownType(typeof(AITSensorData))]
-    [ServiceKnownType(typeof(List<string>))]
     public interface IQueryDataService
     {
         /// <summary>
         /// A published DATA value, or null.
         /// </summary>
         [OperationContract]
-        object GetData(string key);
+        DataBox GetData(string key);
 
+        /// <summary>
+        /// The values of the keys, in their order.
+        /// </summary>
         [OperationContract]
-        Dictionary<string, object> PollData(List<string> keys);
+        DataBox PollData(List<string> keys);
 
         /// <summary>
         /// A system setting's value.
         /// </summary>
         [OperationContract]
         object GetConfig(string name);
+    }
+
+    /// <summary>
+    /// The query service with its values taken out of their boxes.
+    /// </summary>
+    public class QueryDataClient
+    {
+        private readonly IQueryDataService _service;
+
+        public QueryDataClient(IQueryDataService service)
+        {
+            _service = service;
+        }
+
+        public object GetData(string key) => _service.GetData(key).Value;
+
+        public object[] PollData(List<string> keys) => _service.PollData(keys).Values;
+
+        public object GetConfig(string name) => _service.GetConfig(name);
     }
 
     [ServiceContract]
@@ -83,6 +120,14 @@ namespace Torrozo.Core.WCF
                 _hosts.Add(host);
                 LOG.Info($"WCF {contract.Name} at {Address(type.Name)}");
             }
+        }
+
+        /// <summary>
+        /// A client of the service at its configured address.
+        /// </summary>
+        public static T CreateClient<T>(string serviceName)
+        {
+            return new ChannelFactory<T>(Binding, Address(serviceName)).CreateChannel();
         }
 
         public void Terminate()

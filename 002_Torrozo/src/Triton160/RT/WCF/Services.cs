@@ -17,9 +17,9 @@ namespace Torrozo.Triton160.RT.WCF
 
     public class QueryDataService : IQueryDataService
     {
-        public object GetData(string key) => DATA.Poll(key);
+        public DataBox GetData(string key) => new DataBox { Value = DATA.Poll(key) };
 
-        public Dictionary<string, object> PollData(List<string> keys) => keys.Distinct().ToDictionary(key => key, DATA.Poll);
+        public DataBox PollData(List<string> keys) => new DataBox { Values = keys.Select(DATA.Poll).ToArray() };
 
         public object GetConfig(string name) => SC.GetItemValue(name);
     }

@@ -1,0 +1,59 @@
+using System.Collections.Generic;
+using System.Xml.Linq;
+using System.Linq;
+using Torrozo.Core.WCF;
+using Torrozo.Triton160.Common;
+using Xunit;
+
+namespace Triton160.Tests
+{
+    [Collection("RT")]
+    public class ServiceTests
+    {
+        public ServiceTests() => Rt.Start();
+
+        public static T Client<T>(string service) => WcfServiceManager.CreateClient<T>(service);
+
+        [Fact]
+        public void Vent_OverTheInvokeService_ChangesThePmStateThatGetDataShows()
+        {
+            Rt.PumpDown();
+            var query = new QueryDataClient(Client<IQueryDataService>("QueryDataService"));
+            var vented = false;
+
+            Assert.True(Client<IInvokeService>("InvokeService").DoOperation(TritonOperation.StartVent.ToString()));
+            Assert.True(TestEnv.WaitFor(() =>
+            {
+                var state = (PMState)(int)query.GetData("PM.State");
+                vented |= state == PMState.VENT;
+                return vented && state == PMState.IDLE;
+            }, 20000));
+            Assert.True(((Torrozo.Core.Common.DeviceData.AITPressureMeterData)query.GetData("Device.System.ChamberPressure")).FeedBack >= 750000);
+            var polled = query.PollData(new List<string> { "PM.State", "Device.System.Gp1Mfc" });
+            Assert.Equal((int)PMState.IDLE, polled[0]);
+            Assert.Equal("Gp1Mfc", ((Torrozo.Core.Common.DeviceData.AITMfcData)polled[1]).DeviceName);
+        }
+
+        [Fact]
+        public void GetConfig_ReadsASetting_AndTheRecipeServiceListsTheRecipes()
+        {
+            Assert.Equal(600.0, Client<IQueryDataService>("QueryDataService").GetConfig("System_PumpTimeLimit"));
+
+            var recipes = Client<IRecipeService>("RecipeService");
+            var names = XElement.Parse(recipes.GetXmlRecipeList(ModuleName.Triton, false)).Elements("Recipe").Select(r => (string)r.Attribute("Name")).ToList();
+            Assert.Contains("Clean01", names);
+            Assert.Contains("Ash02", names);
+            Assert.Equal("Clean01", recipes.GetRecipeByBarcode(ModuleName.Triton, "RCP-CLEAN01"));
+            Assert.Equal("", recipes.GetRecipeByBarcode(ModuleName.Triton, "NO-SUCH-BARCODE"));
+        }
+
+        [Fact]
+        public void Login_AcceptsTheAccount_AndRefusesAWrongPassword()
+        {
+            var account = Client<IAccountService>("AccountService");
+            Assert.False(account.Login("admin", "wrong"));
+            Assert.False(account.Login("", ""));
+            Assert.True(account.Login("admin", "admin"));
+        }
+    }
+}
