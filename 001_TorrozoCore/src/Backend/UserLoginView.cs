@@ -34,7 +34,7 @@ namespace Torrozo.Core.Backend
                 var user = new TextBox { Location = new Point(90, 10), Width = 160 };
                 var password = new TextBox { Location = new Point(90, 40), Width = 160, UseSystemPasswordChar = true };
                 var ok = new Button { Text = "Login", Location = new Point(175, 75), DialogResult = DialogResult.OK };
-                form.Controls.AddRange(new Control[] { new Label { Text = "User", Location = new Point(10, 13) }, user, new Label { Text = "Password", Location = new Point(10, 43) }, password, ok });
+                form.Controls.AddRange(new Control[] { new Label { Text = "User", Location = new Point(10, 13), AutoSize = true }, user, new Label { Text = "Password", Location = new Point(10, 43), AutoSize = true }, password, ok });
                 form.AcceptButton = ok;
                 while (form.ShowDialog() == DialogResult.OK)
                 {
