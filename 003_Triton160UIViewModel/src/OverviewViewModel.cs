@@ -5,16 +5,12 @@ using System.Diagnostics;
 using System.Linq;
 using Torrozo.Core.Common.DeviceData;
 using Torrozo.Core.UI.Control.Message;
-using Torrozo.Core.UI.Controls;
-using Torrozo.Core.UI.Dialog;
 using Torrozo.Core.UI.MVVM;
 using Torrozo.Core.Util;
 using Torrozo.Core.Utilities;
-using Torrozo.Platform;
 using Torrozo.Core.Observer;
 using Torrozo.Triton160.Common;
 using Torrozo.Triton160.UI;
-using Torrozo.Triton160.UI.ViewModel;
 using Torrozo.Triton160.UI.ConfigModel;
 using Torrozo.Triton160.UI.Properties;
 using Torrozo.Triton160.UI.Views;
@@ -26,14 +22,8 @@ using Torrozo.Triton160.UI.Dialogs;
 using System.Windows.Input;
 using Torrozo.Triton160.UI.Views.Hz;
 using Torrozo.Triton160.UI.Wcf;
-using Torrozo.Triton160.UI.ViewModel.Recipe;
-using Torrozo.Triton160.UI.Controls.Recipe;
-using Torrozo.Triton160.UI.ViewModel.Alarm;
-using Torrozo.Triton160.UI.Common;
-using Torrozo.Triton160.UI.Controls.Alarm;
 using Torrozo.Core.Common;
 using Torrozo.Core.RT.Device.Unit;
-using Torrozo.Platform.Devices;
 using Torrozo.Core.RT.Log;
 using System.Runtime.InteropServices;
 using Torrozo.Core.MES;
@@ -207,7 +197,7 @@ namespace Triton160.UI.ViewModel
             }
         }
           
-        [Subscription(TritonDevice.Pump, "Device.System")]
+        [Subscription(TritonDevice.MainPump, "Device.System")]
         public AITPumpData Pump { get; set; }
         //if isauto is true,need setpoint changed,called
         [Subscription(TritonDevice.BoostPump, "Device.System")]
@@ -268,16 +258,16 @@ namespace Triton160.UI.ViewModel
             }
         }
 
-        [Subscription(StateData.ProcessStateText, "System")]
+        [Subscription(StateData.Status, "PM")]
         public string ProcessStatus { get; set; }
 
-        [Subscription(StateData.RecipeStepTimeElapsedText, "System")]
+        [Subscription(StateData.StepCurrentTime, "PM")]
         public string RecipeStepTimeElapsed { get; set; }
 
-        [Subscription(StateData.RecipeStepTimeSetPointText, "System")]
+        [Subscription(StateData.StepTotalTime, "PM")]
         public string RecipeStepTimeSetPoint { get; set; }
 
-        [Subscription(StateData.RfTimeSetPointText, "System")]
+        [Subscription(StateData.StepTotalRfTime, "PM")]
         public string RecipeStepRfTimeSetPoint 
         { 
             get {return _recipeStepRfTimeSetPoint;}
@@ -291,7 +281,7 @@ namespace Triton160.UI.ViewModel
             }
         }
 
-        [Subscription(StateData.UIAutoManual, "System")]
+        [Subscription(StateData.AutoMode, "PM")]
         public bool IsAutoMode
         {
             get { return _isAutoMode; }
@@ -347,25 +337,25 @@ namespace Triton160.UI.ViewModel
             get { if (Rf != null && RfMatchProcessModeSetPoint != "Preset") return false; else return IsManualMode; }
         }
 
-        [Subscription(StateData.RunStepNoText, "System")]
+        [Subscription(StateData.RecipeStep, "PM")]
         public int RecipeStepNo { get; set; }
 
-        [Subscription(StateData.RecipeProcessTimeElapsedText, "System")]
+        [Subscription(StateData.RecipeTime, "PM")]
         public string RecipeProcessTime { get; set; }
 
-        [Subscription(StateData.PumpTimeRunningText, "System")]
+        [Subscription(StateData.PumpTime, "PM")]
         public string PumpTime { get; set; }
 
-        [Subscription(StateData.PMStatusText, "System")]
+        [Subscription(StateData.State, "PM")]
         public int PMStatus { get; set; }
 
-        [Subscription(StateData.IsPumpingOkForProcessText, "System")]
+        [Subscription(StateData.IsPressureOkForProcess, "PM")]
         public bool IsPumpingOkForProcess { get; set; }
 
-        [Subscription(StateData.IsGasFlowingOkForProcessText, "System")]
+        [Subscription(StateData.IsGasFlowStable, "PM")]
         public bool IsGasFlowingOkForProcess { get; set; }
 
-        [Subscription(StateData.LotNameText, "System")]
+        [Subscription(StateData.CurrentLotName, "PM")]
         public string LotName { get; set; }
 
         [Subscription("System.ControlStatus", 0, "")]
@@ -388,10 +378,10 @@ namespace Triton160.UI.ViewModel
             get { return string.IsNullOrEmpty(HostControlStatus) ? FAControlState.Unknown : (FAControlState)Enum.Parse(typeof(FAControlState), HostControlStatus); }
         }
 
-        [Subscription(StateData.CurrentRecipeName, "System")]
+        [Subscription(StateData.RecipeBaseName, "PM")]
         public string CurrentRecipeName { get; set; }
 
-        [Subscription(StateData.RCP_REPEAT,"System")]
+        [Subscription(StateData.RecipeCycleLeft, "PM")]
         public int TotalCycle { get; set; }
 
         public string TvText
@@ -600,7 +590,7 @@ namespace Triton160.UI.ViewModel
         /// Paused and aborting recipes still count as processing, so start and select stay disabled
         /// until the state leaves all three.
         /// </summary>
-        public bool IsProcessing { get { return PMStatus == (int)PMState.RecipeExecuting || PMStatus == (int)PMState.RecipePause || PMStatus == (int)PMState.RecipeAbort; } }
+        public bool IsProcessing { get { return PMStatus == (int)PMState.RUNRECIPE || PMStatus == (int)PMState.PRE_PROCESS || PMStatus == (int)PMState.PROCESS || PMStatus == (int)PMState.PostProcess; } }
 
         public Visibility RfPowerOnChamberVisibility { get { return IsRfPowerOn ? Visibility.Visible : Visibility.Hidden; } }
 
@@ -1383,7 +1373,7 @@ namespace Triton160.UI.ViewModel
                 if (_fabAutoComm.CheckIn())
                 {
                     monitorEndTimer.Enabled = true;
-                    Torrozo.Core.Util.Singleton<WcfClient>.Instance.InvokeService_DoOperation(TritonOperation.StartRecipe.ToString(), SelectedRecipeName, LotBarcodeInputText);
+                    Torrozo.Core.Util.Singleton<WcfClient>.Instance.InvokeService_DoOperation(TritonOperation.StartRecipe.ToString(), SelectedRecipeName, "", LotBarcodeInputText);
                 }
                 else
                 {
@@ -1391,7 +1381,7 @@ namespace Triton160.UI.ViewModel
                 }
             }
             else
-                Torrozo.Core.Util.Singleton<WcfClient>.Instance.InvokeService_DoOperation(TritonOperation.StartRecipe.ToString(), SelectedRecipeName, LotBarcodeInputText);
+                Torrozo.Core.Util.Singleton<WcfClient>.Instance.InvokeService_DoOperation(TritonOperation.StartRecipe.ToString(), SelectedRecipeName, "", LotBarcodeInputText);
         }
 
         private void SkipRecipe(object param)
@@ -1498,6 +1488,7 @@ namespace Triton160.UI.ViewModel
                 }
                 // The lot list is copied before the call, so later edits to Barcodes do not affect
                 // it.
+                if (_fabAutoComm is Torrozo.Core.MES.JC.JCFabAuto jc) { jc.m_userId = userID; jc.m_lotList = ListR; }
                 string recipeName = _fabAutoComm.GetRecipeByLot(ListR);
 
                 AutoGetRecipe(recipeName);

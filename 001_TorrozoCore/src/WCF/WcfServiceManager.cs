@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using Torrozo.Core.Common.DeviceData;
 using Torrozo.Core.RT.Log;
 
@@ -99,7 +100,8 @@ namespace Torrozo.Core.WCF
 
     /// <summary>
     /// Hosts each service over net.tcp at the address the program's config gives under the
-    /// service's name (one port a service: Mono does not share a port between hosts).
+    /// service's name (one port a service: Mono does not share a port between hosts), for as many
+    /// screens' sessions as connect (Mono's own limit is 10).
     /// </summary>
     public class WcfServiceManager
     {
@@ -116,6 +118,7 @@ namespace Torrozo.Core.WCF
                 var contract = type.GetInterfaces().First(i => i.IsDefined(typeof(ServiceContractAttribute), false));
                 var host = new ServiceHost(type);
                 host.AddServiceEndpoint(contract, Binding, Address(type.Name));
+                host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 1000, MaxConcurrentInstances = 1000, MaxConcurrentCalls = 100 });
                 host.Open();
                 _hosts.Add(host);
                 LOG.Info($"WCF {contract.Name} at {Address(type.Name)}");

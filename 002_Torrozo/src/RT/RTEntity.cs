@@ -271,6 +271,9 @@ namespace Torrozo.RT
                     case TritonOperation.OP_BUZZER_STOP:
                         DeviceModel.SignalTower.BuzzerStop();
                         break;
+                    case TritonOperation.DoSetWaterFlowAlarm:
+                        DeviceModel.SensorWaterFlow.AlarmEnabled = (bool)args[0];
+                        break;
                 }
             }
             catch (Exception ex)

@@ -2,6 +2,7 @@ using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
+using Torrozo.Triton160.Common;
 
 namespace Torrozo.RT.FactoryAutomation
 {
@@ -13,16 +14,16 @@ namespace Torrozo.RT.FactoryAutomation
     /// </summary>
     public class FaManager
     {
-        public string FaControlState { get; private set; } = "Unknown";
+        public string FaControlState { get; private set; } = FAControlState.Unknown.ToString();
 
-        public string FaCommunicationState { get; private set; } = "Disabled";
+        public string FaCommunicationState { get; private set; } = FACommunicationState.Disabled.ToString();
 
         public void Initialize()
         {
             if (SC.GetValue<bool>("System_EnableFa"))
             {
-                FaControlState = "EquipmentOffline";
-                FaCommunicationState = "EnabledNotCommunicating";
+                FaControlState = FAControlState.EquipmentOffline.ToString();
+                FaCommunicationState = FACommunicationState.EnabledNotCommunicating.ToString();
             }
             DATA.Subscribe("System.ControlStatus", () => FaControlState);
             DATA.Subscribe("System.CommunicationStatus", () => FaCommunicationState);

@@ -34,6 +34,7 @@ namespace Torrozo.Triton160.Common
         OP_DELETE_LEAKCHECKRESULT,
         OP_INVOKE,
         OP_BUZZER_STOP,
+        DoSetWaterFlowAlarm,
 
         DoDeviceOperation = OP_DEVICE,
         StartPump = OP_DOWN,
@@ -105,5 +106,29 @@ namespace Torrozo.Triton160.Common
         RecipeCycleLeft,
         RecipeRunningName,
         CurrentLotName,
+    }
+}
+
+namespace Torrozo.Triton160.Common
+{
+    /// <summary>
+    /// The factory host link, as the RT publishes it in "System.CommunicationStatus".
+    /// </summary>
+    public enum FACommunicationState
+    {
+        Disabled,
+        EnabledNotCommunicating,
+        EnabledCommunicating,
+    }
+
+    /// <summary>
+    /// Who controls the tool, as the RT publishes it in "System.ControlStatus".
+    /// </summary>
+    public enum FAControlState
+    {
+        Unknown,
+        EquipmentOffline,
+        OnlineLocal,
+        OnlineRemote,
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Xml.Linq;
 using Torrozo.Core.Common.DeviceData;
+using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.IOCore;
 
 namespace Torrozo.Core.RT.Device.Unit
@@ -207,15 +208,33 @@ namespace Torrozo.Core.RT.Device.Unit
     }
 
     /// <summary>
-    /// A digital sensor on input "di".
+    /// A digital sensor on input "di". With the logic DI "alarm" set, the sensor going false raises
+    /// an alarm, once until it comes back or the alarm is turned off.
     /// </summary>
     public class IoSensor : IoDevice
     {
+        private readonly R_TRIG _trigLost = new R_TRIG();
+
         public IoSensor(XElement node) : base(node)
         {
         }
 
         public bool Value => IO.DI[Io("di")].Value;
+
+        public bool AlarmEnabled
+        {
+            get { return IO.DI[Io("alarm")].Value; }
+            set { IO.DI[Io("alarm")].Value = value; }
+        }
+
+        public override void Monitor()
+        {
+            if (Io("alarm") == null)
+                return;
+            _trigLost.CLK = AlarmEnabled && !Value;
+            if (_trigLost.Q)
+                EV.PostMessage("System", EventEnum.DefaultAlarm, $"{Name} lost");
+        }
 
         public override object DeviceData => new AITSensorData { DeviceName = Name, Value = Value };
     }

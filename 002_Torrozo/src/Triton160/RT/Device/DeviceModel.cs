@@ -34,6 +34,7 @@ namespace Torrozo.Triton160.RT.Device
         public static IoPressureMeter ChamberPressure { get; set; }
         public static IoSignalTower SignalTower { get; set; }
         public static IoPlcClock PlcDateTime { get; set; }
+        public static IoSensor SensorWaterFlow { get; set; }
 
         public static IoMfc[] Mfcs => new[] { MfcGas1, MfcGas2, MfcGas3, MfcGas4, MfcGas5 };
     }

@@ -360,7 +360,7 @@ namespace Torrozo.Triton160.RT.Routine.Process
                 }
             }
 
-            CurStepNum = CurStepTotalLoopCount = 0;
+            CurStepNum = CurStepTotalLoopCount = CurrentLoopCount = 0;
 
             // The first timer expires after 1 s, so the first remaining-time estimate comes one
             // second after the start.
