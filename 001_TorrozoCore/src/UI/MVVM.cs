@@ -26,12 +26,9 @@ namespace Torrozo.Core.UI.MVVM
         public SubscriptionAttribute(string name, int index, string module)
         {
             Key = string.IsNullOrEmpty(module) ? name : module + "." + name;
-            Index = index;
         }
 
         public string Key { get; }
-
-        public int Index { get; }
     }
 
     /// <summary>

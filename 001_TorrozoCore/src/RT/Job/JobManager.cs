@@ -16,10 +16,6 @@ namespace Torrozo.Core.RT.Job
         private DateTime _processEndTime;
 
         public Guid RecipeRunId { get; } = Guid.NewGuid();
-        public string JobName { get; set; }
-        public string RecipeName { get; set; }
-        public string LotName { get; set; }
-        public string WaferName { get; set; }
         public DateTime ProcessBeginTime { get; set; } = DateTime.Now;
 
         public JobStatus JobResult
@@ -48,7 +44,7 @@ namespace Torrozo.Core.RT.Job
 
         public JobInfo CreateJob(string jobName, string recipeName, string lotName, string waferName)
         {
-            var job = new JobInfo { JobName = jobName, RecipeName = recipeName, LotName = lotName, WaferName = waferName };
+            var job = new JobInfo();
             Run(() => DB.Execute("INSERT INTO process_data(run_id, job_name, recipe_name, lot_id, wafer_id, status, process_begin_time) VALUES(@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
                 job.RecipeRunId, jobName, recipeName, lotName, waferName, job.JobResult.ToString(), job.ProcessBeginTime));
             return job;

@@ -210,8 +210,6 @@ namespace Torrozo.Triton160.RT.Routine.PM
         {
         }
 
-        public string LastResultId { get; private set; }
-
         public Result Start(params object[] objs)
         {
             var seconds = objs.Length > 0 ? (int)Number(objs[0]) : 60;
@@ -222,7 +220,7 @@ namespace Torrozo.Triton160.RT.Routine.PM
                 Do("keep leak rate", () =>
                 {
                     var rate = (Pressure - _beginPressure) / (seconds / 60.0);
-                    LastResultId = Singleton<LeakCheckResultManager>.Instance.Save(_beginPressure, Pressure, rate, seconds, "Succeed");
+                    Singleton<LeakCheckResultManager>.Instance.Save(_beginPressure, Pressure, rate, seconds, "Succeed");
                     EV.PostMessage(Module, EventEnum.DefaultInformation, $"leak rate {rate:F2} mTorr/min");
                     return true;
                 }),
