@@ -8,6 +8,8 @@ plainly: valve, pump and RF feedbacks follow their outputs, MFC flow and RF forw
 their setpoints, the throttle valve position follows its setpoint, the chamber pressure falls while
 the pump runs with the chamber open to it, rises to atmosphere while the vent valve is open and
 creeps up by a small leak while the chamber is closed. Doors read closed and water flow ok.
+A test may hold a discrete input (a door, the water flow, a valve's feedback) at a value with the
+user function 65 (input address, then 0xFF00 on or 0 off; any other value lets it go).
 usage: plc_server.py _ioDefineTriton160.xml
 """
 import socketserver, struct, sys, threading, time
@@ -25,6 +27,7 @@ coils = [False] * (max(ADDR['DO'].values(), default=-1) + 1)
 inputs = [False] * (max(ADDR['DI'].values(), default=-1) + 1)
 ir = [0] * 2 * (max(ADDR['AI'].values(), default=-1) + 1)
 hr = [0] * 2 * (max(ADDR['AO'].values(), default=-1) + 1)
+held = {}                # discrete inputs held by function 65: address -> value sent
 lock = threading.Lock()
 
 
@@ -55,6 +58,9 @@ def tick(dt):
     set_di('DI_RF_on_fb', do('DO_RF_on'))
     for name in ('DI_Chamber_door_closed', 'DI_Back_panel_door_closed', 'DI_Pump_door_closed', 'DI_Water_flow_ok'):
         set_di(name, True)
+    for addr, value in held.items():
+        if value in (0, 0xFF00):
+            inputs[addr] = value == 0xFF00
     flow = 0.0
     for i in range(1, 6):
         sp = get_f(hr, 'AO_MFC%d_flow_sp' % i, 'AO')
@@ -111,6 +117,10 @@ def handle(fc, body):
     if fc == 5:
         addr, value = struct.unpack('>HH', body[:4])
         coils[addr] = value == 0xFF00
+        return body[:4]
+    if fc == 65:
+        addr, value = struct.unpack('>HH', body[:4])
+        held[addr] = value
         return body[:4]
     if fc == 16:
         start, count = struct.unpack('>HH', body[:4])

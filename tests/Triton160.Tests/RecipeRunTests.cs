@@ -7,7 +7,9 @@ using Torrozo.Core.RT.DBCore;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.IOCore;
 using Torrozo.Core.RT.RecipeCenter;
+using Torrozo.Core.Util;
 using Torrozo.Triton160.Common;
+using Torrozo.Triton160.RT.Device;
 using Xunit;
 using static Triton160.Tests.Rt;
 
@@ -34,6 +36,10 @@ namespace Triton160.Tests
         private static string Status => (string)DATA.Poll("PM.Status");
 
         private static List<object[]> Steps(string lot) => DB.Query("SELECT s.type, s.value, s.description FROM process_step_data s JOIN process_data p ON p.run_id = s.run_id WHERE p.lot_id = @p0 ORDER BY s.id", lot);
+
+        private static bool GasIsOff => DeviceModel.Mfcs.All(m => m.SetPoint == 0) &&
+                                        Enumerable.Range(1, 5).All(i => !IO.DI[$"DI_GP{i}_valve_fb"].Value) &&
+                                        !DeviceModel.ValveProcessGasFinal.Status;
 
         private static void WithSeldelin(Action action)
         {
@@ -77,6 +83,55 @@ namespace Triton160.Tests
             var steps = Steps(lot).Select(s => (string)s[0] + " " + s[2]).ToList();
             Assert.Contains(steps, s => s.StartsWith("FormulatedRunSkipStep"));
             Assert.Contains(steps, s => s.EndsWith("aborted in step 2"));
+        }
+
+        [Fact]
+        public void AlarmDuringARun_AndAbortingAGasFlow_LeaveEveryMfcAtZeroAndEveryGasValveClosed()
+        {
+            Write("TestGas", @"<Step Name=""gas"" Time=""00:01:00"" Gp2Mfc.Ramp=""80"" Gp4Mfc.Ramp=""30"" />");
+            Assert.True(Do(TritonOperation.OP_RUNRECIPE, "TestGas", "", "LOT-G" + DateTime.Now.Ticks, ""));
+            Assert.True(TestEnv.WaitFor(() => State == PMState.PROCESS && DeviceModel.ValveProcessGasFinal.Status, 30000));
+            EV.PostMessage("PM", EventEnum.DefaultAlarm, "alarm with the gas on");
+            Assert.True(TestEnv.WaitFor(() => State == PMState.ERROR));
+            Assert.True(TestEnv.WaitFor(() => GasIsOff), "gas on after the alarm");
+            Reset();
+
+            PumpDown();
+            Hold("DI_GP3_valve_fb", false);
+            try
+            {
+                Assert.True(Do(TritonOperation.StartGasFlow, 50.0, 0.0, 20.0));
+                Assert.True(TestEnv.WaitFor(() => State == PMState.GAS_FLOW && DeviceModel.ValveMfc1.Status, 30000));
+                Assert.True(Do(TritonOperation.AbortProcess));
+                Assert.True(TestEnv.WaitFor(() => State == PMState.IDLE));
+            }
+            finally
+            {
+                Hold("DI_GP3_valve_fb", null);
+            }
+            Assert.True(TestEnv.WaitFor(() => GasIsOff), "gas on after the abort");
+        }
+
+        [Fact]
+        public void AlarmDuringARun_RaisesLotFinishedWithTheRunsLot()
+        {
+            var lot = "LOT-F" + DateTime.Now.Ticks;
+            var finished = new List<EventItem>();
+            Action<EventItem> handler = e => { if (e.EventEnum == "LotFinished") lock (finished) finished.Add(e); };
+            Singleton<EventManager>.Instance.FireEvent += handler;
+            try
+            {
+                Assert.True(Do(TritonOperation.OP_RUNRECIPE, "TestLong", "", lot, ""));
+                Assert.True(TestEnv.WaitFor(() => State == PMState.PROCESS, 30000));
+                EV.PostMessage("PM", EventEnum.DefaultAlarm, "alarm during " + lot);
+                Assert.True(TestEnv.WaitFor(() => State == PMState.ERROR));
+            }
+            finally
+            {
+                Singleton<EventManager>.Instance.FireEvent -= handler;
+            }
+            lock (finished)
+                Assert.Equal(lot, finished.Single().dvid["LotId"]);
         }
 
         [Fact]

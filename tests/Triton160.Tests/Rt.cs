@@ -1,5 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Xml.Linq;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.IOCore;
 using Torrozo.Core.RT.OperationCenter;
@@ -67,6 +70,22 @@ namespace Triton160.Tests
         }
 
         public static void PumpDown() => Run(PMState.PUMP, TritonOperation.OP_DOWN);
+
+        /// <summary>
+        /// Has the PLC stand-in hold a discrete input at the value (null lets it go), through its function 65.
+        /// </summary>
+        public static void Hold(string input, bool? value)
+        {
+            var plc = ((string)XDocument.Load(Path.Combine("Config", "_ioDefineTriton160.xml")).Root.Attribute("plc")).Split(':');
+            var address = IO.DI[input].Address;
+            var word = value == null ? 0xFFFF : value.Value ? 0xFF00 : 0;
+            var frame = new byte[] { 0, 1, 0, 0, 0, 6, 0, 65, (byte)(address >> 8), (byte)address, (byte)(word >> 8), (byte)word };
+            using (var client = new TcpClient(plc[0], int.Parse(plc[1])))
+            {
+                client.GetStream().Write(frame, 0, frame.Length);
+                client.GetStream().Read(frame, 0, frame.Length);
+            }
+        }
     }
 
     [CollectionDefinition("RT", DisableParallelization = true)]

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Xml.Linq;
 using System.Linq;
+using Torrozo.Core.RT.Event;
 using Torrozo.Core.WCF;
 using Torrozo.Triton160.Common;
 using Xunit;
@@ -32,6 +33,10 @@ namespace Triton160.Tests
             var polled = query.PollData(new List<string> { "PM.State", "Device.System.Gp1Mfc" });
             Assert.Equal((int)PMState.IDLE, polled[0]);
             Assert.Equal("Gp1Mfc", ((Torrozo.Core.Common.DeviceData.AITMfcData)polled[1]).DeviceName);
+
+            EV.PostMessage("PM", EventEnum.DefaultAlarm, "alarm for the screen");
+            Assert.Equal("alarm for the screen", ((EventItem)query.GetData("PM.LastEvent")).Description);
+            Rt.Reset();
         }
 
         [Fact]

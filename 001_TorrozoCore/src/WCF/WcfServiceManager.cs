@@ -6,6 +6,7 @@ using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 using Torrozo.Core.Common.DeviceData;
+using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.Log;
 
 namespace Torrozo.Core.WCF
@@ -18,8 +19,8 @@ namespace Torrozo.Core.WCF
     }
 
     /// <summary>
-    /// Published values travel in this box: Mono's WCF finds the device data types through its
-    /// [KnownType]s, and reads no ServiceKnownType.
+    /// Published values travel in this box: Mono's WCF finds the device data types and the last
+    /// alarm's EventItem through its [KnownType]s, and reads no ServiceKnownType.
     /// </summary>
     [DataContract]
     [KnownType(typeof(AITValveData))]
@@ -31,6 +32,7 @@ namespace Torrozo.Core.WCF
     [KnownType(typeof(AITPressureMeterData))]
     [KnownType(typeof(AITSensorData))]
     [KnownType(typeof(List<string>))]
+    [KnownType(typeof(EventItem))]
     public class DataBox
     {
         [DataMember]

@@ -28,7 +28,8 @@ namespace Torrozo.Core.RT.Fsm
     /// A table of (state, message) → handler and next state, run on its own thread. With no message
     /// waiting for the interval, TIME_OUT is handled. A handler returning true moves to the next
     /// state, false stays; a null handler always moves. Entering a state runs its enter handler and,
-    /// when that returns true, posts its message; leaving it runs its exit handler.
+    /// when that returns true, posts its message; leaving it runs its exit handler. Both handlers
+    /// still see the state being left: State changes after them.
     /// </summary>
     public class StateMachine
     {
@@ -130,9 +131,9 @@ namespace Torrozo.Core.RT.Fsm
 
         private void Enter(int state, object[] args)
         {
-            State = state;
             if (_enterExit.TryGetValue(state, out var entering) && entering.Enter != null && entering.Enter(args ?? new object[0]) && entering.Message != (int)FSM_MSG.NONE)
                 PostMsg(entering.Message, null);
+            State = state;
         }
 
         private string StateName(int state) => _stateNames.TryGetValue(state, out var name) ? name : state.ToString();

@@ -209,7 +209,7 @@ namespace Torrozo.Core.RT.Device.Unit
 
     /// <summary>
     /// A digital sensor on input "di". With the logic DI "alarm" set, the sensor going false raises
-    /// an alarm, once until it comes back or the alarm is turned off.
+    /// an alarm, once until it comes back, the alarm is turned off or Reset re-arms it.
     /// </summary>
     public class IoSensor : IoDevice
     {
@@ -235,6 +235,8 @@ namespace Torrozo.Core.RT.Device.Unit
             if (_trigLost.Q)
                 EV.PostMessage("System", EventEnum.DefaultAlarm, $"{Name} lost");
         }
+
+        public override void Reset() => _trigLost.CLK = false;
 
         public override object DeviceData => new AITSensorData { DeviceName = Name, Value = Value };
     }

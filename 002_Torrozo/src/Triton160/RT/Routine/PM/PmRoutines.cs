@@ -52,11 +52,24 @@ namespace Torrozo.Triton160.RT.Routine.PM
             };
         }
 
-        protected static IEnumerable<Step> StopGas()
+        /// <summary>
+        /// Every MFC to 0, every gas valve and the final gas valve closed, all at once.
+        /// </summary>
+        protected static bool GasOff()
         {
-            return new[] { Do("gas off", () => DeviceModel.Mfcs.All(m => m.Ramp(0, 0)), () => DeviceModel.Mfcs.All(m => m.FeedBack < 1), 10000) }
-                .Concat(GasValves.Select(v => Valve(v, false))).Concat(new[] { Valve(DeviceModel.ValveProcessGasFinal, false) });
+            var done = true;
+            foreach (var mfc in DeviceModel.Mfcs)
+                done &= mfc.Ramp(0, 0);
+            foreach (var valve in GasValves.Concat(new[] { DeviceModel.ValveProcessGasFinal }))
+                done &= valve.TurnValve(false, out _);
+            return done;
         }
+
+        protected static bool IsGasOff => DeviceModel.Mfcs.All(m => m.FeedBack < 1) &&
+                                          GasValves.All(v => !v.Status) &&
+                                          !DeviceModel.ValveProcessGasFinal.Status;
+
+        protected static IEnumerable<Step> StopGas() => new[] { Do("gas off", GasOff, () => IsGasOff, 10000) };
 
         /// <summary>
         /// Pumped down, then PurgeCycles times: fill with purge gas to PurgePressure and pump back down.
@@ -152,7 +165,7 @@ namespace Torrozo.Triton160.RT.Routine.PM
         public override Result Abort()
         {
             base.Abort();
-            return Run(StopGas());
+            return GasOff() ? Result.DONE : Result.FAIL;
         }
     }
 

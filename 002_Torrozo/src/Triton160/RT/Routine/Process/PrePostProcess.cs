@@ -5,6 +5,7 @@ using Torrozo.Core.RT.Job;
 using Torrozo.Core.RT.Recipe;
 using Torrozo.Core.RT.Routine;
 using Torrozo.Core.Util;
+using Torrozo.Triton160.RT.Device;
 using Torrozo.Triton160.RT.Module;
 using Torrozo.Triton160.RT.Routine.PM;
 
@@ -52,7 +53,7 @@ namespace Torrozo.Triton160.RT.Routine.Process
     }
 
     /// <summary>
-    /// After a run: RF and gas off, then the cycle purge.
+    /// After a run: RF and gas off together, then the cycle purge.
     /// </summary>
     public class PostProcess : PmRoutine
     {
@@ -60,7 +61,21 @@ namespace Torrozo.Triton160.RT.Routine.Process
         {
         }
 
-        public Result Start(params object[] objs) => Run(new[] { RfOff() }.Concat(StopGas()).Concat(CyclePurge()));
+        public Result Start(params object[] objs)
+        {
+            var off = Do("RF and gas off", () => DeviceModel.Rf.Enable(false) & GasOff(), () => !DeviceModel.Rf.IsRfOn && IsGasOff, 10000);
+            return Run(new[] { off }.Concat(CyclePurge()));
+        }
+
+        /// <summary>
+        /// RF and gas off and the purge valve closed at once.
+        /// </summary>
+        public override Result Abort()
+        {
+            base.Abort();
+            var done = DeviceModel.Rf.Enable(false) & GasOff() & DeviceModel.ValveChamberPurge.TurnValve(false, out _);
+            return done ? Result.DONE : Result.FAIL;
+        }
 
         /// <summary>
         /// Rearms the completion message for the next run.
