@@ -32,5 +32,6 @@ status=0
 rm -f tests/results.xml
 xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
     tests/Triton160.Tests/bin/Debug/net48/Triton160.Tests.dll -xml tests/results.xml -noshadow || status=$?
-python3 -c "import xml.etree.ElementTree as E; a=E.parse('tests/results.xml').getroot().find('assembly'); print('Tests: %s passed, %s failed' % (a.get('passed'), a.get('failed')))" || status=1
+python3 -c "import xml.etree.ElementTree as E; a=E.parse('tests/results.xml').getroot().find('assembly')
+print('Tests: %s passed, %s failed' % (a.get('passed'), a.get('failed')))" || status=1
 exit $status

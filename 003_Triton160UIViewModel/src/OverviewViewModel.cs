@@ -587,10 +587,19 @@ namespace Triton160.UI.ViewModel
         }
         
         /// <summary>
-        /// Paused and aborting recipes still count as processing, so start and select stay disabled
-        /// until the state leaves all three.
+        /// Every stage of a run, from loading through post-process, counts as processing, so start
+        /// and select stay disabled until the state leaves all four.
         /// </summary>
-        public bool IsProcessing { get { return PMStatus == (int)PMState.RUNRECIPE || PMStatus == (int)PMState.PRE_PROCESS || PMStatus == (int)PMState.PROCESS || PMStatus == (int)PMState.PostProcess; } }
+        public bool IsProcessing
+        {
+            get
+            {
+                return PMStatus == (int)PMState.RUNRECIPE ||
+                       PMStatus == (int)PMState.PRE_PROCESS ||
+                       PMStatus == (int)PMState.PROCESS ||
+                       PMStatus == (int)PMState.PostProcess;
+            }
+        }
 
         public Visibility RfPowerOnChamberVisibility { get { return IsRfPowerOn ? Visibility.Visible : Visibility.Hidden; } }
 
@@ -1017,7 +1026,7 @@ namespace Triton160.UI.ViewModel
             }));
             IsRFModeSelectable = SCLocal.RfConfig.EnablePulsingFunction && IsManualMode;
             // CLK is "not processing", so Q is set only on the update where the chamber leaves
-            // RecipeExecuting, RecipePause or RecipeAbort. That edge clears the selected recipe
+            // RUNRECIPE, PRE_PROCESS, PROCESS or PostProcess. That edge clears the selected recipe
             // and both barcode inputs so the next run starts empty.
             _trigRecipeFinished.CLK = !IsProcessing;
             if (_trigRecipeFinished.Q)
@@ -1373,7 +1382,8 @@ namespace Triton160.UI.ViewModel
                 if (_fabAutoComm.CheckIn())
                 {
                     monitorEndTimer.Enabled = true;
-                    Torrozo.Core.Util.Singleton<WcfClient>.Instance.InvokeService_DoOperation(TritonOperation.StartRecipe.ToString(), SelectedRecipeName, "", LotBarcodeInputText);
+                    Torrozo.Core.Util.Singleton<WcfClient>.Instance.InvokeService_DoOperation(TritonOperation.StartRecipe.ToString(),
+                        SelectedRecipeName, "", LotBarcodeInputText);
                 }
                 else
                 {
@@ -1381,7 +1391,8 @@ namespace Triton160.UI.ViewModel
                 }
             }
             else
-                Torrozo.Core.Util.Singleton<WcfClient>.Instance.InvokeService_DoOperation(TritonOperation.StartRecipe.ToString(), SelectedRecipeName, "", LotBarcodeInputText);
+                Torrozo.Core.Util.Singleton<WcfClient>.Instance.InvokeService_DoOperation(TritonOperation.StartRecipe.ToString(),
+                    SelectedRecipeName, "", LotBarcodeInputText);
         }
 
         private void SkipRecipe(object param)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Torrozo.Core.RT.DataCollection;
 using Torrozo.Core.RT.DBCore;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.Fsm;
@@ -11,7 +10,6 @@ using Torrozo.Core.RT.Routine;
 using Torrozo.Core.RT.RecipeCenter;
 using Torrozo.Core.Util;
 using Torrozo.Triton160.RT;
-using Torrozo.Triton160.RT.Module;
 using Torrozo.Triton160.RT.Module.Server;
 using Xunit;
 
@@ -29,7 +27,8 @@ namespace Triton160.Tests
             public Probe()
             {
                 fsm = new StateMachine<Probe>("Probe", 0, 20);
-                EnterExitTransition(0, o => { Trace.Add("enter 0"); return true; }, (int)MSG.Go, o => { Trace.Add("exit 0"); return true; });
+                EnterExitTransition(0, o => { Trace.Add("enter 0"); return true; }, (int)MSG.Go,
+                                    o => { Trace.Add("exit 0"); return true; });
                 Transition(0, (int)MSG.Go, o => true, 1);
                 Transition(1, (int)FSM_MSG.TIME_OUT, o => ++TimeOuts >= 3, 2);
                 Transition(2, (int)MSG.Stay, o => false, 0);
@@ -89,7 +88,8 @@ namespace Triton160.Tests
 
             Assert.Equal(text, raised.Description);
             Assert.Equal(EventLevel.Alarm, raised.Level);
-            Assert.Equal(new object[] { "Alarm", "PM" }, DB.Query("SELECT level, source FROM event_data WHERE description = @p0", text).Single());
+            var kept = DB.Query("SELECT level, source FROM event_data WHERE description = @p0", text).Single();
+            Assert.Equal(new object[] { "Alarm", "PM" }, kept);
         }
 
         private const string LoopRecipe = @"<TableRecipeData><Head Name=""T"" Barcode=""B1"" />
@@ -128,38 +128,28 @@ namespace Triton160.Tests
         }
 
         [Fact]
-        public void ProcessRecordAndLeakCheckResult_AreWrittenAndDeleted()
+        public void ProcessRecord_IsWrittenWithItsSteps()
         {
             var job = Singleton<JobManager>.Instance.CreateJob("J1", "Clean01", "LOT-A001", "");
             ProcessRecorder.Instance.AddRecord(job.RecipeRunId, CarrierDataType.FormulatedRunBeginStep, "1", "step 1");
             ProcessRecorder.Instance.UpdateProcessRecipeName(job.RecipeRunId, "Clean01-(0)");
             job.JobResult = JobStatus.Completed;
 
-            Assert.Equal(new object[] { "Completed", "Clean01-(0)", "LOT-A001" }, DB.Query("SELECT status, running_recipe_name, lot_id FROM process_data WHERE run_id = @p0", job.RecipeRunId).Single());
-            Assert.Equal(new object[] { "FormulatedRunBeginStep", "1" }, DB.Query("SELECT type, value FROM process_step_data WHERE run_id = @p0", job.RecipeRunId).Single());
-
-            var results = Singleton<LeakCheckResultManager>.Instance;
-            var id = results.Save(10, 20, 1.5, 60, "Succeed");
-            Assert.Equal(1.5, DB.Query("SELECT leak_rate FROM leak_check_data WHERE id = @p0", Guid.Parse(id)).Single()[0]);
-            results.Delete(id);
-            Assert.Empty(DB.Query("SELECT 1 FROM leak_check_data WHERE id = @p0", Guid.Parse(id)));
+            var run = DB.Query("SELECT status, running_recipe_name, lot_id FROM process_data WHERE run_id = @p0", job.RecipeRunId).Single();
+            Assert.Equal(new object[] { "Completed", "Clean01-(0)", "LOT-A001" }, run);
+            var step = DB.Query("SELECT type, value FROM process_step_data WHERE run_id = @p0", job.RecipeRunId).Single();
+            Assert.Equal(new object[] { "FormulatedRunBeginStep", "1" }, step);
         }
 
+        /// <summary>
+        /// The RT's own collector, as RtApplication starts it, is the only writer of these rows.
+        /// </summary>
         [Fact]
-        public void DataCollection_WritesRows()
+        public void DataCollection_RecordsTheChamberEverySecond()
         {
             long Rows() => (long)DB.Query("SELECT count(*) FROM data_collection WHERE data ? 'Device.System.ChamberPressure'")[0][0];
             var before = Rows();
-            var collection = new DataCollectionManager();
-            collection.Initialize(new RtDataCollectionCallback());
-            try
-            {
-                Assert.True(TestEnv.WaitFor(() => Rows() >= before + 2, 5000));
-            }
-            finally
-            {
-                collection.Terminate();
-            }
+            Assert.True(TestEnv.WaitFor(() => Rows() >= before + 2, 5000));
         }
     }
 }

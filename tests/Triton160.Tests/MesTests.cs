@@ -70,7 +70,8 @@ namespace Triton160.Tests
         [Fact]
         public void GetRecipeByMultipleLot_GivesARecipeForEachKnownLot()
         {
-            var result = new SELDELINFabAuto().GetRecipeByMultipleLot(new List<string> { "LOT-A001", "LOT-C003", "LOT-NONE" }, "T160-01", "Triton160", WebApi);
+            var lots = new List<string> { "LOT-A001", "LOT-C003", "LOT-NONE" };
+            var result = new SELDELINFabAuto().GetRecipeByMultipleLot(lots, "T160-01", "Triton160", WebApi);
 
             Assert.Equal(new[] { "Clean01", "Ash02" }, result.Data.Select(x => x.RecipeName));
             Assert.Equal(3, result.Data[1].ComponentQty);
@@ -79,7 +80,9 @@ namespace Triton160.Tests
         [Fact]
         public void GetRecipeByMultipleLot_WithoutServer_GivesNull()
         {
-            TestEnv.WithoutServer(() => Assert.Null(new SELDELINFabAuto().GetRecipeByMultipleLot(new List<string> { "LOT-A001" }, "T160-01", "Triton160", "http://127.0.0.1:1")));
+            var lots = new List<string> { "LOT-A001" };
+            var fab = new SELDELINFabAuto();
+            TestEnv.WithoutServer(() => Assert.Null(fab.GetRecipeByMultipleLot(lots, "T160-01", "Triton160", "http://127.0.0.1:1")));
         }
 
         [Fact]
@@ -92,7 +95,8 @@ namespace Triton160.Tests
                 new RequestMachineErrorRecord { LotId = "LOT-B002", RecipeName = "Clean01", ErrorMessage = message },
             }));
 
-            Assert.Equal(new[] { "LOT-A001", "LOT-B002" }, TestEnv.Saved("error").Where(x => (string)x["ErrorMessage"] == message).Select(x => (string)x["LotId"]));
+            var saved = TestEnv.Saved("error").Where(x => (string)x["ErrorMessage"] == message);
+            Assert.Equal(new[] { "LOT-A001", "LOT-B002" }, saved.Select(x => (string)x["LotId"]));
         }
 
         [Theory]

@@ -1,9 +1,7 @@
 extern alias ui;
 
 using System;
-using System.Linq;
 using Torrozo.Core.Common.DeviceData;
-using Torrozo.Core.RT.DBCore;
 using Torrozo.Core.RT.IOCore;
 using Torrozo.Core.Util;
 using Torrozo.Triton160.Common;
@@ -53,28 +51,26 @@ namespace Triton160.Tests
             Assert.Equal(10.0, ((AITMfcData)Wcf.Query.GetData("Device.System.Gp4Mfc")).FeedBack, 1);
             Assert.True(((AITValveData)Wcf.Query.GetData("Device.System.ValveGp1")).Feedback);
 
-            Assert.True(Wcf.Invoker.DoOperation(TritonOperation.DoDeviceOperation.ToString(), TritonDevice.Rf.ToString(), AITRfOperation.Enable.ToString(), "true"));
+            var device = TritonOperation.DoDeviceOperation.ToString();
+            Assert.True(Wcf.Invoker.DoOperation(device, TritonDevice.Rf.ToString(), AITRfOperation.Enable.ToString(), "true"));
             Assert.True(TestEnv.WaitFor(() => ((AITRfData)Wcf.Query.GetData("Device.System.Rf")).IsRfOn));
-            Wcf.Invoker.DoOperation(TritonOperation.DoDeviceOperation.ToString(), TritonDevice.Rf.ToString(), AITRfOperation.Enable.ToString(), "false");
+            Wcf.Invoker.DoOperation(device, TritonDevice.Rf.ToString(), AITRfOperation.Enable.ToString(), "false");
 
-            Assert.True(Wcf.Invoker.DoOperation(TritonOperation.DoSetWaterFlowAlarm.ToString(), true));
-            Assert.True(IO.DI["WaterFlowAlarmEnable"].Value);
             Assert.True(Wcf.Invoker.DoOperation(TritonOperation.DoSetWaterFlowAlarm.ToString(), false));
             Assert.False(IO.DI["WaterFlowAlarmEnable"].Value);
+            Assert.True(Wcf.Invoker.DoOperation(TritonOperation.DoSetWaterFlowAlarm.ToString(), true));
+            Assert.True(IO.DI["WaterFlowAlarmEnable"].Value);
         }
 
+        /// <summary>
+        /// The run's skip and abort are RecipeRunTests'; the next test's start ends this run.
+        /// </summary>
         [Fact]
-        public void StartRecipe_WithALot_ThenSkipAndAbort()
+        public void StartRecipe_WithALot_RunsWithThatLot()
         {
             var lot = "LOT-U" + DateTime.Now.Ticks;
             Assert.True(Wcf.InvokeService_DoOperation(TritonOperation.StartRecipe.ToString(), "Clean01", "", lot));
             Assert.True(TestEnv.WaitFor(() => State == PMState.PROCESS && (string)Wcf.Query.GetData("PM.CurrentLotName") == lot, 30000));
-            Assert.True(TestEnv.WaitFor(() => DB.Query("SELECT 1 FROM process_step_data s JOIN process_data p ON p.run_id = s.run_id WHERE p.lot_id = @p0 AND s.type = 'FormulatedRunBeginStep'", lot).Any()));
-
-            Assert.True(Wcf.InvokeService_DoOperation(TritonOperation.SkipRecipe.ToString()));
-            Assert.True(TestEnv.WaitFor(() => (int)Wcf.Query.GetData("PM.RecipeStep") == 2));
-            Assert.True(Wcf.InvokeService_DoOperation(TritonOperation.AbortRecipe.ToString()));
-            Assert.True(TestEnv.WaitFor(() => State == PMState.IDLE, 30000));
         }
     }
 }

@@ -7,6 +7,7 @@ using Torrozo.Core.RT.DBCore;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.IOCore;
 using Torrozo.Core.RT.RecipeCenter;
+using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
 using Torrozo.Triton160.Common;
 using Torrozo.Triton160.RT.Device;
@@ -22,7 +23,8 @@ namespace Triton160.Tests
         {
             Start();
             Directory.CreateDirectory(Path.Combine(RecipeFileManager.RecipeRoot, "System"));
-            Write("TestLoop", @"<Step Name=""plasma"" Time=""00:00:01"" LoopStart=""true"" LoopCount=""2"" Gp1Mfc.Ramp=""40"" Rf.SetPower=""100"" />
+            Write("TestLoop", @"<Step Name=""plasma"" Time=""00:00:01"" LoopStart=""true"" LoopCount=""2""
+        Gp1Mfc.Ramp=""40"" Rf.SetPower=""100"" />
   <Step Name=""rest"" Time=""00:00:01"" LoopEnd=""true"" Rf.SetPower=""0"" />");
             Write("TestLong", @"<Step Name=""one"" Time=""00:01:00"" Gp1Mfc.Ramp=""30"" /><Step Name=""two"" Time=""00:01:00"" />");
             Write("TestBroken", @"<Step Name=""one"" Time=""00:00:01"" Gp9Mfc.Ramp=""30"" />");
@@ -30,12 +32,17 @@ namespace Triton160.Tests
 
         private static void Write(string name, string steps)
         {
-            File.WriteAllText(Path.Combine(RecipeFileManager.RecipeRoot, "System", name + ".rcp"), $"<TableRecipeData><Head Name=\"{name}\" />{steps}</TableRecipeData>");
+            var file = Path.Combine(RecipeFileManager.RecipeRoot, "System", name + ".rcp");
+            File.WriteAllText(file, $"<TableRecipeData><Head Name=\"{name}\" />{steps}</TableRecipeData>");
         }
 
         private static string Status => (string)DATA.Poll("PM.Status");
 
-        private static List<object[]> Steps(string lot) => DB.Query("SELECT s.type, s.value, s.description FROM process_step_data s JOIN process_data p ON p.run_id = s.run_id WHERE p.lot_id = @p0 ORDER BY s.id", lot);
+        private static List<object[]> Steps(string lot)
+        {
+            return DB.Query("SELECT s.type, s.value, s.description FROM process_step_data s " +
+                            "JOIN process_data p ON p.run_id = s.run_id WHERE p.lot_id = @p0 ORDER BY s.id", lot);
+        }
 
         private static bool GasIsOff => DeviceModel.Mfcs.All(m => m.SetPoint == 0) &&
                                         Enumerable.Range(1, 5).All(i => !IO.DI[$"DI_GP{i}_valve_fb"].Value) &&
@@ -43,9 +50,10 @@ namespace Triton160.Tests
 
         private static void WithSeldelin(Action action)
         {
+            var company = SC.GetItemValue("System_Company");
             Assert.True(Do(TritonOperation.OP_SC_SET, "System_Company", 2));
             try { action(); }
-            finally { Do(TritonOperation.OP_SC_SET, "System_Company", 0); }
+            finally { Do(TritonOperation.OP_SC_SET, "System_Company", company); }
         }
 
         [Fact]
@@ -53,13 +61,18 @@ namespace Triton160.Tests
         {
             var lot = "LOT-R" + DateTime.Now.Ticks;
             var states = new List<PMState>();
-            WithSeldelin(() => Run(PMState.PROCESS, () => { if (states.LastOrDefault() != State) states.Add(State); }, TritonOperation.OP_RUNRECIPE, "TestLoop", "", lot, ""));
+            Action watch = () => { if (states.LastOrDefault() != State) states.Add(State); };
+            WithSeldelin(() => Run(PMState.PROCESS, watch, TritonOperation.OP_RUNRECIPE, "TestLoop", "", lot, ""));
 
-            Assert.Equal(new[] { PMState.PRE_PROCESS, PMState.PROCESS, PMState.PostProcess, PMState.IDLE }, states.Where(s => s != PMState.RUNRECIPE).SkipWhile(s => s == PMState.IDLE).ToArray());
+            var passed = states.Where(s => s != PMState.RUNRECIPE).SkipWhile(s => s == PMState.IDLE);
+            Assert.Equal(new[] { PMState.PRE_PROCESS, PMState.PROCESS, PMState.PostProcess, PMState.IDLE }, passed.ToArray());
             Assert.Equal("recipe completed", Status);
-            Assert.Equal(new object[] { "Completed", "TestLoop" }, DB.Query("SELECT status, recipe_name FROM process_data WHERE lot_id = @p0 AND process_end_time IS NOT NULL", lot).Single());
+            var run = DB.Query("SELECT status, recipe_name FROM process_data WHERE lot_id = @p0 AND process_end_time IS NOT NULL", lot)
+                        .Single();
+            Assert.Equal(new object[] { "Completed", "TestLoop" }, run);
             var steps = Steps(lot);
-            Assert.Equal(new[] { "1", "2", "1", "2" }, steps.Where(s => (string)s[0] == "FormulatedRunBeginStep").Select(s => (string)s[1]));
+            var begun = steps.Where(s => (string)s[0] == "FormulatedRunBeginStep").Select(s => (string)s[1]);
+            Assert.Equal(new[] { "1", "2", "1", "2" }, begun);
             Assert.Equal("recipe finished", steps.Last()[2]);
 
             var csv = Path.Combine("Logs", lot + ".csv");
@@ -142,7 +155,9 @@ namespace Triton160.Tests
             Assert.False(Do(TritonOperation.OP_RUNRECIPE, "TestBroken", ""));
 
             Assert.Equal(PMState.IDLE, State);
-            var messages = DB.Query("SELECT description FROM event_data WHERE event_enum = 'ParameterFileNotLoaded' AND occur_time >= @p0", since).Select(r => (string)r[0]).ToList();
+            var rows = DB.Query("SELECT description FROM event_data WHERE event_enum = 'ParameterFileNotLoaded' " +
+                                "AND occur_time >= @p0", since);
+            var messages = rows.Select(r => (string)r[0]).ToList();
             Assert.Contains("System: error reading recipe file NoSuchRecipe", messages);
             Assert.Contains("System: recipe file TestBroken content is not valid", messages);
         }
@@ -158,7 +173,9 @@ namespace Triton160.Tests
                 Assert.True(TestEnv.WaitFor(() => State == PMState.PROCESS, 30000));
                 EV.PostMessage("PM", EventEnum.DefaultAlarm, alarm);
                 Assert.True(TestEnv.WaitFor(() => State == PMState.ERROR));
-                Assert.True(TestEnv.WaitFor(() => TestEnv.Saved("error").Any(r => (string)r["LotId"] == lot && ((string)r["ErrorMessage"]).EndsWith(alarm))), "MES error record");
+                Func<Newtonsoft.Json.Linq.JObject, bool> isThisAlarm = r => (string)r["LotId"] == lot &&
+                                                                            ((string)r["ErrorMessage"]).EndsWith(alarm);
+                Assert.True(TestEnv.WaitFor(() => TestEnv.Saved("error").Any(isThisAlarm)), "MES error record");
             });
 
             Assert.True(TestEnv.WaitFor(() => IO.DO["DO_Buzzer"].Value));

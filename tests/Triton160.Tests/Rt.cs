@@ -48,15 +48,16 @@ namespace Triton160.Tests
         public static bool Do(TritonOperation operation, params object[] args) => OP.DoOperation(operation.ToString(), args);
 
         /// <summary>
-        /// Runs the operation and waits for the chamber to pass through the state (which it skips
-        /// when there is nothing to do) and come back to IDLE, calling the watch on the way.
+        /// Runs the operation and waits for the chamber to pass through the state, which every
+        /// accepted operation enters for at least one cycle, and come back to IDLE, calling the
+        /// watch on the way.
         /// </summary>
         public static void Run(PMState busy, TritonOperation operation, params object[] args) => Run(busy, () => { }, operation, args);
 
         public static void Run(PMState busy, Action watch, TritonOperation operation, params object[] args)
         {
             Assert.True(Do(operation, args), operation + " refused");
-            TestEnv.WaitFor(() => { watch(); return State == busy; }, 1000);
+            Assert.True(TestEnv.WaitFor(() => { watch(); return State == busy; }, 30000, 1), $"{operation} never reached {busy}");
             Assert.True(TestEnv.WaitFor(() => { watch(); return State == PMState.IDLE; }, 60000), $"{operation}: {State}");
         }
 

@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
 using System.Linq;
+using Torrozo.Core.MES;
+using Torrozo.Core.MES.JC;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.WCF;
 using Torrozo.Triton160.Common;
@@ -29,7 +32,8 @@ namespace Triton160.Tests
                 vented |= state == PMState.VENT;
                 return vented && state == PMState.IDLE;
             }, 20000));
-            Assert.True(((Torrozo.Core.Common.DeviceData.AITPressureMeterData)query.GetData("Device.System.ChamberPressure")).FeedBack >= 750000);
+            var pressure = (Torrozo.Core.Common.DeviceData.AITPressureMeterData)query.GetData("Device.System.ChamberPressure");
+            Assert.True(pressure.FeedBack >= 750000);
             var polled = query.PollData(new List<string> { "PM.State", "Device.System.Gp1Mfc" });
             Assert.Equal((int)PMState.IDLE, polled[0]);
             Assert.Equal("Gp1Mfc", ((Torrozo.Core.Common.DeviceData.AITMfcData)polled[1]).DeviceName);
@@ -42,10 +46,13 @@ namespace Triton160.Tests
         [Fact]
         public void GetConfig_ReadsASetting_AndTheRecipeServiceListsTheRecipes()
         {
-            Assert.Equal(600.0, Client<IQueryDataService>("QueryDataService").GetConfig("System_PumpTimeLimit"));
+            var query = Client<IQueryDataService>("QueryDataService");
+            Assert.Equal(600.0, query.GetConfig("System_PumpTimeLimit"));
+            Assert.IsType<JCFabAuto>(tnt.SelectFab((Fab)Enum.Parse(typeof(Fab), query.GetConfig("System_Company").ToString())));
 
             var recipes = Client<IRecipeService>("RecipeService");
-            var names = XElement.Parse(recipes.GetXmlRecipeList(ModuleName.Triton, false)).Elements("Recipe").Select(r => (string)r.Attribute("Name")).ToList();
+            var list = XElement.Parse(recipes.GetXmlRecipeList(ModuleName.Triton, false));
+            var names = list.Elements("Recipe").Select(r => (string)r.Attribute("Name")).ToList();
             Assert.Contains("Clean01", names);
             Assert.Contains("Ash02", names);
             Assert.Equal("Clean01", recipes.GetRecipeByBarcode(ModuleName.Triton, "RCP-CLEAN01"));

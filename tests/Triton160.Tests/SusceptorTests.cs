@@ -15,7 +15,12 @@ namespace Triton160.Tests
                 {
                     Notches = Enumerable.Range(0, 5).Select(i => new Notch { Index = i, DisplayIndex = 10 + i }).ToList(),
                     Sections = new List<Section> { new Section { Name = "A", NotchCount = 2 }, new Section { Name = "B", NotchCount = 3 } },
-                    Zones = new List<Zone> { new Zone { Name = "S1", Section = "A" }, new Zone { Name = "S2", Section = "B" }, new Zone { Name = "S3", Section = "Q" } },
+                    Zones = new List<Zone>
+                    {
+                        new Zone { Name = "S1", Section = "A" },
+                        new Zone { Name = "S2", Section = "B" },
+                        new Zone { Name = "S3", Section = "Q" },
+                    },
                 },
             };
         }

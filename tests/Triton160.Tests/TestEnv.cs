@@ -41,20 +41,21 @@ namespace Triton160.Tests
             var file = Path.Combine(RepoRoot, "stubs", "mes", "saved.jsonl");
             if (!File.Exists(file))
                 return new List<JObject>();
-            return File.ReadAllLines(file).Select(JObject.Parse).Where(x => (string)x["kind"] == kind).Select(x => (JObject)x["record"]).ToList();
+            var saved = File.ReadAllLines(file).Select(JObject.Parse).Where(x => (string)x["kind"] == kind);
+            return saved.Select(x => (JObject)x["record"]).ToList();
         }
 
         /// <summary>
-        /// Waits up to the timeout for the condition; true when it came.
+        /// Waits up to the timeout for the condition, looking every pollMs; true when it came.
         /// </summary>
-        public static bool WaitFor(Func<bool> condition, int timeoutMs = 10000)
+        public static bool WaitFor(Func<bool> condition, int timeoutMs = 10000, int pollMs = 20)
         {
             var end = DateTime.Now.AddMilliseconds(timeoutMs);
             while (!condition())
             {
                 if (DateTime.Now > end)
                     return false;
-                Thread.Sleep(20);
+                Thread.Sleep(pollMs);
             }
             return true;
         }

@@ -20,8 +20,16 @@ namespace Torrozo.Core.Account
         public bool Login(string userName, string password)
         {
             var hash = string.Concat(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(password ?? "")).Select(b => b.ToString("x2")));
-            var ok = !string.IsNullOrEmpty(userName) && XDocument.Load(PathManager.GetCfgDir() + "Account.xml").Root.Elements("Account")
-                .Any(a => (string)a.Attribute("Name") == userName && string.Equals((string)a.Attribute("Password"), hash, StringComparison.OrdinalIgnoreCase));
+            var ok = false;
+            if (!string.IsNullOrEmpty(userName))
+            {
+                foreach (var account in XDocument.Load(PathManager.GetCfgDir() + "Account.xml").Root.Elements("Account"))
+                {
+                    if ((string)account.Attribute("Name") == userName &&
+                        string.Equals((string)account.Attribute("Password"), hash, StringComparison.OrdinalIgnoreCase))
+                        ok = true;
+                }
+            }
             LOG.Info($"login {userName}: {(ok ? "accepted" : "refused")}");
             if (ok)
                 CurrentUser = userName;

@@ -29,12 +29,23 @@ namespace Torrozo.Core.Backend
 
         private static bool Login()
         {
-            using (var form = new Form { Text = "RT Login", FormBorderStyle = FormBorderStyle.FixedDialog, ClientSize = new Size(260, 110), StartPosition = FormStartPosition.CenterScreen })
+            var form = new Form
+            {
+                Text = "RT Login",
+                FormBorderStyle = FormBorderStyle.FixedDialog,
+                ClientSize = new Size(260, 110),
+                StartPosition = FormStartPosition.CenterScreen,
+            };
+            using (form)
             {
                 var user = new TextBox { Location = new Point(90, 10), Width = 160 };
                 var password = new TextBox { Location = new Point(90, 40), Width = 160, UseSystemPasswordChar = true };
                 var ok = new Button { Text = "Login", Location = new Point(175, 75), DialogResult = DialogResult.OK };
-                form.Controls.AddRange(new Control[] { new Label { Text = "User", Location = new Point(10, 13), AutoSize = true }, user, new Label { Text = "Password", Location = new Point(10, 43), AutoSize = true }, password, ok });
+                form.Controls.Add(new Label { Text = "User", Location = new Point(10, 13), AutoSize = true });
+                form.Controls.Add(user);
+                form.Controls.Add(new Label { Text = "Password", Location = new Point(10, 43), AutoSize = true });
+                form.Controls.Add(password);
+                form.Controls.Add(ok);
                 form.AcceptButton = ok;
                 while (form.ShowDialog() == DialogResult.OK)
                 {
@@ -56,10 +67,10 @@ namespace Torrozo.Core.Backend
             _timer = new Timer { Interval = 1000 };
             _timer.Tick += (s, e) =>
             {
-                var rows = DATA.Keys.OrderBy(k => k).Select(k => new ListViewItem(new[] { k, JsonConvert.SerializeObject(DATA.Poll(k)) })).ToArray();
                 list.BeginUpdate();
                 list.Items.Clear();
-                list.Items.AddRange(rows);
+                foreach (var key in DATA.Keys.OrderBy(k => k))
+                    list.Items.Add(new ListViewItem(new[] { key, JsonConvert.SerializeObject(DATA.Poll(key)) }));
                 list.EndUpdate();
             };
             _view.FormClosed += (s, e) => StopUpdate();

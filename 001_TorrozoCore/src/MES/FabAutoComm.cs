@@ -35,13 +35,19 @@ namespace Torrozo.Core.MES
 
         public virtual bool CheckOut() => true;
 
-        public virtual ResponseResult GetRecipeByMultipleLot(List<string> list, string machineNumber, string machineType, string webApi) => null;
+        public virtual ResponseResult GetRecipeByMultipleLot(List<string> list, string machineNumber, string machineType, string webApi)
+        {
+            return null;
+        }
 
         public virtual bool SaveMachineErrorRecord(List<RequestMachineErrorRecord> requestRecords) => true;
 
         public virtual bool SaveMachineStatusRecord(int State) => true;
 
-        public virtual bool StartJobRecord(string lotId = "", string receipeName = "", string operation = "", string operatorId = "") => true;
+        public virtual bool StartJobRecord(string lotId = "", string receipeName = "", string operation = "", string operatorId = "")
+        {
+            return true;
+        }
 
         public virtual void EndJobRecord()
         {

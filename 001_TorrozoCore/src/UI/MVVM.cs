@@ -86,8 +86,12 @@ namespace Torrozo.Core.UI.MVVM
         {
             Name = name;
             var properties = GetType().GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            _subscriptions = properties.Where(p => p.IsDefined(typeof(SubscriptionAttribute))).ToDictionary(p => p.GetCustomAttribute<SubscriptionAttribute>().Key);
-            _notified = properties.Where(p => p.GetMethod != null && p.GetMethod.IsPublic && !p.IsDefined(typeof(IgnorePropertyChangeAttribute))).Select(p => p.Name).ToArray();
+            _subscriptions = properties.Where(p => p.IsDefined(typeof(SubscriptionAttribute)))
+                                       .ToDictionary(p => p.GetCustomAttribute<SubscriptionAttribute>().Key);
+            _notified = properties.Where(p => p.GetMethod != null && p.GetMethod.IsPublic)
+                                  .Where(p => !p.IsDefined(typeof(IgnorePropertyChangeAttribute)))
+                                  .Select(p => p.Name)
+                                  .ToArray();
             _timer = new Timer(state => Poll(), null, 1000, 1000);
         }
 
@@ -182,6 +186,9 @@ namespace Torrozo.Core.UI.Control.Message
     {
         public static void ShowError(string message) => MessageBox.Show(message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
 
-        public static void ShowInformation(string message) => MessageBox.Show(message, "Information", MessageBoxButton.OK, MessageBoxImage.Information);
+        public static void ShowInformation(string message)
+        {
+            MessageBox.Show(message, "Information", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
     }
 }

@@ -109,7 +109,11 @@ namespace Torrozo.Core.WCF
     {
         private readonly List<ServiceHost> _hosts = new List<ServiceHost>();
 
-        public static NetTcpBinding Binding => new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = 16 * 1024 * 1024, ReceiveTimeout = TimeSpan.MaxValue };
+        public static NetTcpBinding Binding => new NetTcpBinding(SecurityMode.None)
+        {
+            MaxReceivedMessageSize = 16 * 1024 * 1024,
+            ReceiveTimeout = TimeSpan.MaxValue,
+        };
 
         public static string Address(string serviceName) => ConfigurationManager.AppSettings[serviceName];
 
@@ -120,7 +124,12 @@ namespace Torrozo.Core.WCF
                 var contract = type.GetInterfaces().First(i => i.IsDefined(typeof(ServiceContractAttribute), false));
                 var host = new ServiceHost(type);
                 host.AddServiceEndpoint(contract, Binding, Address(type.Name));
-                host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 1000, MaxConcurrentInstances = 1000, MaxConcurrentCalls = 100 });
+                host.Description.Behaviors.Add(new ServiceThrottlingBehavior
+                {
+                    MaxConcurrentSessions = 1000,
+                    MaxConcurrentInstances = 1000,
+                    MaxConcurrentCalls = 100,
+                });
                 host.Open();
                 _hosts.Add(host);
                 LOG.Info($"WCF {contract.Name} at {Address(type.Name)}");

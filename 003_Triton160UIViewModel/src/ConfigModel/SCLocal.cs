@@ -57,7 +57,11 @@ namespace Torrozo.Triton160.UI.ConfigModel
             var query = Core.Util.Singleton<WcfClient>.Instance.Query;
             foreach (var section in typeof(SCLocal).GetProperties(BindingFlags.Public | BindingFlags.Static))
                 foreach (var item in section.PropertyType.GetProperties())
-                    item.SetValue(section.GetValue(null), global::System.Convert.ChangeType(query.GetConfig(section.Name + "_" + item.Name), item.PropertyType, CultureInfo.InvariantCulture));
+                {
+                    var value = query.GetConfig(section.Name + "_" + item.Name);
+                    value = global::System.Convert.ChangeType(value, item.PropertyType, CultureInfo.InvariantCulture);
+                    item.SetValue(section.GetValue(null), value);
+                }
         }
     }
 }

@@ -12,7 +12,10 @@ namespace Torrozo.Triton160.UI.Wcf
         private IInvokeService _invoker;
         private IRecipeService _recipe;
 
-        public QueryDataClient Query => _query ?? (_query = new QueryDataClient(WcfServiceManager.CreateClient<IQueryDataService>("QueryDataService")));
+        public QueryDataClient Query
+        {
+            get { return _query ?? (_query = new QueryDataClient(WcfServiceManager.CreateClient<IQueryDataService>("QueryDataService"))); }
+        }
 
         public IInvokeService Invoker => _invoker ?? (_invoker = WcfServiceManager.CreateClient<IInvokeService>("InvokeService"));
 

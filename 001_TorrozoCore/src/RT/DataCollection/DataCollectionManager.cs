@@ -29,7 +29,8 @@ namespace Torrozo.Core.RT.DataCollection
             _job = new PeriodicJob(callback.PeriodMs, () =>
             {
                 var values = callback.GetKeys().ToDictionary(key => key, DATA.Poll);
-                DB.Execute("INSERT INTO data_collection(time, data) VALUES(now(), CAST(@p0 AS jsonb))", JsonConvert.SerializeObject(values));
+                DB.Execute("INSERT INTO data_collection(time, data) VALUES(now(), CAST(@p0 AS jsonb))",
+                    JsonConvert.SerializeObject(values));
                 return true;
             }, "DataCollection", true);
         }

@@ -47,19 +47,20 @@ namespace Torrozo.Core.RT.Event
 
     public class EventItem
     {
+        /// <summary>
+        /// The query service's serializer builds the last alarm through this constructor.
+        /// </summary>
         public EventItem()
         {
         }
 
         public EventItem(string type, string name, string description)
         {
-            Type = type;
             EventEnum = name;
             Description = description;
         }
 
         public int Id { get; set; }
-        public string Type { get; set; }
         public string Source { get; set; }
         public string EventEnum { get; set; }
         public string Description { get; set; }
@@ -126,7 +127,8 @@ namespace Torrozo.Core.RT.Event
             {
                 try
                 {
-                    DB.Execute("INSERT INTO event_data(event_id, event_enum, level, source, description, occur_time) VALUES(@p0, @p1, @p2, @p3, @p4, @p5)",
+                    DB.Execute("INSERT INTO event_data(event_id, event_enum, level, source, description, occur_time) " +
+                               "VALUES(@p0, @p1, @p2, @p3, @p4, @p5)",
                         item.Id, item.EventEnum, item.Level.ToString(), item.Source ?? "", item.Description ?? "", item.OccuringTime);
                 }
                 catch (Exception ex)
@@ -198,12 +200,20 @@ namespace Torrozo.Core.RT.Event
 
         public static void PostPopDialogMessage(EventLevel level, string title, string message)
         {
-            Manager.Post(new EventItem("Dialog", "PopDialog", title + ": " + message) { Level = level == EventLevel.Prompt ? EventLevel.Information : EventLevel.Warning, Source = "System" }, true);
+            var item = new EventItem("Dialog", "PopDialog", title + ": " + message)
+            {
+                Level = level == EventLevel.Prompt ? EventLevel.Information : EventLevel.Warning,
+                Source = "System",
+            };
+            Manager.Post(item, true);
         }
 
         public static void PostSoundMessage(string message) => LOG.Info("sound: " + message);
 
-        public static void PostWarningLog(string module, string message, int depth = 0) => PostMessage(module, EventEnum.DefaultWarning, message);
+        public static void PostWarningLog(string module, string message, int depth = 0)
+        {
+            PostMessage(module, EventEnum.DefaultWarning, message);
+        }
 
         /// <summary>
         /// The last alarm not yet cleared, or null.

@@ -68,11 +68,20 @@ namespace Torrozo.Core.RT.Fsm
             _intervalMs = intervalMs;
         }
 
-        public void Transition(int state, int msg, Func<object[], bool> handler, int next) => _transitions[Tuple.Create(state, msg)] = new Transit { Handler = handler, Next = next };
+        public void Transition(int state, int msg, Func<object[], bool> handler, int next)
+        {
+            _transitions[Tuple.Create(state, msg)] = new Transit { Handler = handler, Next = next };
+        }
 
-        public void AnyStateTransition(int msg, Func<object[], bool> handler, int next) => _anyState[msg] = new Transit { Handler = handler, Next = next };
+        public void AnyStateTransition(int msg, Func<object[], bool> handler, int next)
+        {
+            _anyState[msg] = new Transit { Handler = handler, Next = next };
+        }
 
-        public void EnterExitTransition(int state, Func<object[], bool> enter, int msg, Func<object[], bool> exit) => _enterExit[state] = new EnterExit { Enter = enter, Message = msg, Exit = exit };
+        public void EnterExitTransition(int state, Func<object[], bool> enter, int msg, Func<object[], bool> exit)
+        {
+            _enterExit[state] = new EnterExit { Enter = enter, Message = msg, Exit = exit };
+        }
 
         public void MapState(int state, string name) => _stateNames[state] = name;
 
@@ -131,8 +140,11 @@ namespace Torrozo.Core.RT.Fsm
 
         private void Enter(int state, object[] args)
         {
-            if (_enterExit.TryGetValue(state, out var entering) && entering.Enter != null && entering.Enter(args ?? new object[0]) && entering.Message != (int)FSM_MSG.NONE)
-                PostMsg(entering.Message, null);
+            if (_enterExit.TryGetValue(state, out var entering) && entering.Enter != null)
+            {
+                if (entering.Enter(args ?? new object[0]) && entering.Message != (int)FSM_MSG.NONE)
+                    PostMsg(entering.Message, null);
+            }
             State = state;
         }
 
@@ -195,6 +207,9 @@ namespace Torrozo.Core.RT.Fsm
 
         protected void AnyStateTransition(int msg, Func<object[], bool> handler, int next) => fsm.AnyStateTransition(msg, handler, next);
 
-        protected void EnterExitTransition(int state, Func<object[], bool> enter, int msg, Func<object[], bool> exit = null) => fsm.EnterExitTransition(state, enter, msg, exit);
+        protected void EnterExitTransition(int state, Func<object[], bool> enter, int msg, Func<object[], bool> exit = null)
+        {
+            fsm.EnterExitTransition(state, enter, msg, exit);
+        }
     }
 }

@@ -24,7 +24,10 @@ namespace Torrozo.Core.RT.IOCore
         public static Dictionary<string, IoItem<double>> AI { get; } = new Dictionary<string, IoItem<double>>();
         public static Dictionary<string, IoItem<double>> AO { get; } = new Dictionary<string, IoItem<double>>();
 
-        public static bool SetDO(string name, bool value, out string reason) => Singleton<IOGroupManager>.Instance.WriteDO(name, value, out reason);
+        public static bool SetDO(string name, bool value, out string reason)
+        {
+            return Singleton<IOGroupManager>.Instance.WriteDO(name, value, out reason);
+        }
 
         public static bool SetAO(string name, double value) => Singleton<IOGroupManager>.Instance.WriteAO(name, value);
     }

@@ -30,7 +30,8 @@ namespace Torrozo.Core.RT.IOCore
         private readonly Dictionary<string, ModbusGroup> _owner = new Dictionary<string, ModbusGroup>();
         private List<Interlock> _interlocks = new List<Interlock>();
 
-        public bool Initialize(Dictionary<string, string> groupDefines, string interlockFile, Dictionary<string, int[]> connectParams, List<string> logicDiList)
+        public bool Initialize(Dictionary<string, string> groupDefines, string interlockFile,
+                               Dictionary<string, int[]> connectParams, List<string> logicDiList)
         {
             foreach (var define in groupDefines)
             {
@@ -50,7 +51,11 @@ namespace Torrozo.Core.RT.IOCore
                 DO = (string)a.Attribute("do"),
                 Value = (bool)a.Attribute("value"),
                 Tip = (string)a.Attribute("tip"),
-                Limits = a.Elements("Limit").Select(l => new Limit { Name = (string)l.Attribute("di") ?? (string)l.Attribute("do"), Value = (bool)l.Attribute("value") }).ToList(),
+                Limits = a.Elements("Limit").Select(l => new Limit
+                {
+                    Name = (string)l.Attribute("di") ?? (string)l.Attribute("do"),
+                    Value = (bool)l.Attribute("value"),
+                }).ToList(),
             }).ToList();
             return true;
         }

@@ -45,7 +45,8 @@ namespace Torrozo.Core.RT.Job
         public JobInfo CreateJob(string jobName, string recipeName, string lotName, string waferName)
         {
             var job = new JobInfo();
-            Run(() => DB.Execute("INSERT INTO process_data(run_id, job_name, recipe_name, lot_id, wafer_id, status, process_begin_time) VALUES(@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
+            Run(() => DB.Execute("INSERT INTO process_data(run_id, job_name, recipe_name, lot_id, wafer_id, status, process_begin_time) " +
+                                 "VALUES(@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
                 job.RecipeRunId, jobName, recipeName, lotName, waferName, job.JobResult.ToString(), job.ProcessBeginTime));
             return job;
         }

@@ -63,6 +63,9 @@ namespace Torrozo.Core.RT.Log
 
         public static void Write(Exception ex) => Singleton<LogManager>.Instance.Write("ERROR", ex.ToString());
 
-        public static void Error(string message, Exception ex = null) => Singleton<LogManager>.Instance.Write("ERROR", message + (ex == null ? "" : " " + ex));
+        public static void Error(string message, Exception ex = null)
+        {
+            Singleton<LogManager>.Instance.Write("ERROR", message + (ex == null ? "" : " " + ex));
+        }
     }
 }

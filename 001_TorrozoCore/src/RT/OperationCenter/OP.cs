@@ -16,7 +16,8 @@ namespace Torrozo.Core.RT.OperationCenter
     /// </summary>
     public static class OP
     {
-        private static readonly ConcurrentDictionary<string, Func<string, object[], bool>> _handlers = new ConcurrentDictionary<string, Func<string, object[], bool>>();
+        private static readonly ConcurrentDictionary<string, Func<string, object[], bool>> _handlers =
+            new ConcurrentDictionary<string, Func<string, object[], bool>>();
 
         public static void Subscribe(string name, Func<string, object[], bool> handler) => _handlers[name] = handler;
 

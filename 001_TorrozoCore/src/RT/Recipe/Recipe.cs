@@ -65,7 +65,12 @@ namespace Torrozo.Core.RT.Recipe
                 return false;
             }
             var h = root.Element("Head");
-            head = new RecipeHead { Name = (string)h?.Attribute("Name"), Barcode = (string)h?.Attribute("Barcode"), Description = (string)h?.Attribute("Description") };
+            head = new RecipeHead
+            {
+                Name = (string)h?.Attribute("Name"),
+                Barcode = (string)h?.Attribute("Barcode"),
+                Description = (string)h?.Attribute("Description"),
+            };
             int number = 0;
             bool inLoop = false;
             foreach (var x in root.Elements("Step"))

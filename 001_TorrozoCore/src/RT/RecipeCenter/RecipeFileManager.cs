@@ -59,10 +59,9 @@ namespace Torrozo.Core.RT.RecipeCenter
         public IEnumerable<string> GetRecipes(string module, bool includeHistory)
         {
             var folder = Path.Combine(RecipeRoot, module);
-            var names = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.rcp").Select(Path.GetFileNameWithoutExtension) : Enumerable.Empty<string>();
-            if (includeHistory && Directory.Exists(Path.Combine(RecipeRoot, "History", module)))
-                names = names.Concat(Directory.GetFiles(Path.Combine(RecipeRoot, "History", module), "*.rcp").Select(Path.GetFileNameWithoutExtension));
-            return names.OrderBy(x => x).ToList();
+            if (!Directory.Exists(folder))
+                return new List<string>();
+            return Directory.GetFiles(folder, "*.rcp").Select(Path.GetFileNameWithoutExtension).OrderBy(x => x).ToList();
         }
 
         /// <summary>

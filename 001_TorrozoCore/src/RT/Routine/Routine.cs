@@ -39,7 +39,6 @@ namespace Torrozo.Core.RT.Routine
 
         protected void InitCommon()
         {
-            Display = Display ?? Name;
         }
 
         /// <summary>

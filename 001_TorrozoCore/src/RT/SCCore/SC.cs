@@ -53,17 +53,13 @@ namespace Torrozo.Core.RT.SCCore
         {
         }
 
-        public IEnumerable<string> Names
-        {
-            get { lock (_locker) return _items.Keys.ToList(); }
-        }
-
         internal object Get(string name)
         {
             lock (_locker)
             {
                 var item = _items[name];
-                return Convert.ChangeType((string)item.Attribute("value"), Types[(string)item.Attribute("type")], CultureInfo.InvariantCulture);
+                var type = Types[(string)item.Attribute("type")];
+                return Convert.ChangeType((string)item.Attribute("value"), type, CultureInfo.InvariantCulture);
             }
         }
 

@@ -35,7 +35,8 @@ namespace Torrozo.RT.FactoryAutomation
 
         public void NotifyEvent(string eventName, SerializableDictionary<string, string> dvid)
         {
-            LOG.Info($"FA {FaCommunicationState} event {eventName} {string.Join(", ", dvid ?? new SerializableDictionary<string, string>())}");
+            var values = string.Join(", ", dvid ?? new SerializableDictionary<string, string>());
+            LOG.Info($"FA {FaCommunicationState} event {eventName} {values}");
         }
     }
 }

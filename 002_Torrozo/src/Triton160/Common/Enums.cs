@@ -81,7 +81,6 @@ namespace Torrozo.Triton160.Common
         RfPower = RFPOWER,
         CyclePurge = CYCLE_PURGE,
         Running = PROCESS,
-        RecipeExecuting = PROCESS,
     }
 
     /// <summary>

@@ -7,8 +7,14 @@ namespace Torrozo.Triton160.Common
     /// </summary>
     public static class RecipeServiceExtensions
     {
-        public static string GetXmlRecipeList(this IRecipeService service, ModuleName module, bool includeUsedRecipe) => service.GetXmlRecipeList(module.ToString(), includeUsedRecipe);
+        public static string GetXmlRecipeList(this IRecipeService service, ModuleName module, bool includeUsedRecipe)
+        {
+            return service.GetXmlRecipeList(module.ToString(), includeUsedRecipe);
+        }
 
-        public static string GetRecipeByBarcode(this IRecipeService service, ModuleName module, string barcode) => service.GetRecipeByBarcode(module.ToString(), barcode);
+        public static string GetRecipeByBarcode(this IRecipeService service, ModuleName module, string barcode)
+        {
+            return service.GetRecipeByBarcode(module.ToString(), barcode);
+        }
     }
 }

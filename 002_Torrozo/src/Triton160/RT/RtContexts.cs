@@ -10,8 +10,8 @@ using Torrozo.Triton160.RT.Device;
 namespace Torrozo.Triton160.RT
 {
     /// <summary>
-    /// A Triton160 recipe is valid when it parses and every command is a device operation with a
-    /// number, true/false, or an operation's mode name as its value.
+    /// A Triton160 recipe is valid when it parses and every command names a device operation and
+    /// has a value; the value itself is not checked.
     /// </summary>
     public class RtRecipeFileContext : IRecipeFileContext
     {

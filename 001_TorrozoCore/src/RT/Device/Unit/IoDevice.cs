@@ -37,7 +37,7 @@ namespace Torrozo.Core.RT.Device.Unit
 
         protected double Number(string attribute, double defaultValue) => (double?)Node.Attribute(attribute) ?? defaultValue;
 
-        protected static double Num(object value) => Convert.ToDouble(value, CultureInfo.InvariantCulture);
+        public static double Num(object value) => Convert.ToDouble(value, CultureInfo.InvariantCulture);
 
         public abstract object DeviceData { get; }
 

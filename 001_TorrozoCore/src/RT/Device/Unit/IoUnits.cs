@@ -103,7 +103,12 @@ namespace Torrozo.Core.RT.Device.Unit
 
         public double PressureSetPoint => IO.AO[Io("sp")].Value;
 
-        public override object DeviceData => new AITBoostPumpData { DeviceName = Name, IsOn = IsRunning, PressureSetPoint = PressureSetPoint };
+        public override object DeviceData => new AITBoostPumpData
+        {
+            DeviceName = Name,
+            IsOn = IsRunning,
+            PressureSetPoint = PressureSetPoint,
+        };
     }
 
     /// <summary>
@@ -115,10 +120,10 @@ namespace Torrozo.Core.RT.Device.Unit
         public IoRf(XElement node) : base(node)
         {
             Operations[AITRfOperation.Enable.ToString()] = (time, args) => Enable(Convert.ToBoolean(args[0]));
-            Operations[AITRfOperation.ChangeMode.ToString()] = (time, args) => IO.SetAO(Io("mode"), (int)Enum.Parse(typeof(RfMode), args[0].ToString()));
+            Operations[AITRfOperation.ChangeMode.ToString()] = (time, args) =>
+                IO.SetAO(Io("mode"), (int)Enum.Parse(typeof(RfMode), args[0].ToString()));
             Operations[AITRfOperation.ChangePowerSetpoint.ToString()] = (time, args) => IO.SetAO(Io("power"), Num(args[0]));
-            Operations[AITRfOperation.ChangePulsingMode.ToString()] = (time, args) => IO.SetAO(Io("mode"), (int)RfMode.Pulse) && IO.SetAO(Io("power"), Num(args[0]))
-                && IO.SetAO(Io("frequency"), Num(args[1])) && IO.SetAO(Io("duty"), Num(args[2]));
+            Operations[AITRfOperation.ChangePulsingMode.ToString()] = (time, args) => ChangePulsingMode(args);
             Operations[AITRfOperation.ChangeMatchMode.ToString()] = (time, args) => IO.SetAO(Io("match"), Num(args[0]));
             Operations[AITRfOperation.ChangeMatchPositionC1Setpoint.ToString()] = (time, args) => IO.SetAO(Io("c1"), Num(args[0]));
             Operations[AITRfOperation.ChangeMatchPositionC2Setpoint.ToString()] = (time, args) => IO.SetAO(Io("c2"), Num(args[0]));
@@ -134,6 +139,20 @@ namespace Torrozo.Core.RT.Device.Unit
         public double ForwardPower => IO.AI[Io("forward")].Value;
 
         public bool Enable(bool on) => IO.SetDO(Io("do"), on, out _);
+
+        /// <summary>
+        /// Pulse mode at the given power, frequency and duty; false at the first setpoint refused.
+        /// </summary>
+        private bool ChangePulsingMode(object[] args)
+        {
+            if (!IO.SetAO(Io("mode"), (int)RfMode.Pulse))
+                return false;
+            if (!IO.SetAO(Io("power"), Num(args[0])))
+                return false;
+            if (!IO.SetAO(Io("frequency"), Num(args[1])))
+                return false;
+            return IO.SetAO(Io("duty"), Num(args[2]));
+        }
 
         /// <summary>
         /// Sets the power and switches RF on for a power above zero, off for zero.
@@ -166,9 +185,12 @@ namespace Torrozo.Core.RT.Device.Unit
     {
         public IoPressureControl(XElement node) : base(node)
         {
-            Operations[AITThrottleValveOperation.ChangeMode.ToString()] = (time, args) => IO.SetAO(Io("mode"), (int)Enum.Parse(typeof(PressureCtrlMode), args[0].ToString()));
-            Operations[AITThrottleValveOperation.ChangePressureSetpoint.ToString()] = (time, args) => IO.SetAO(Io("pressure"), Num(args[0]));
-            Operations[AITThrottleValveOperation.ChangePositionSetpoint.ToString()] = (time, args) => IO.SetAO(Io("position"), Num(args[0]));
+            Operations[AITThrottleValveOperation.ChangeMode.ToString()] = (time, args) =>
+                IO.SetAO(Io("mode"), (int)Enum.Parse(typeof(PressureCtrlMode), args[0].ToString()));
+            Operations[AITThrottleValveOperation.ChangePressureSetpoint.ToString()] = (time, args) =>
+                IO.SetAO(Io("pressure"), Num(args[0]));
+            Operations[AITThrottleValveOperation.ChangePositionSetpoint.ToString()] = (time, args) =>
+                IO.SetAO(Io("position"), Num(args[0]));
         }
 
         public bool EnableTolerance { get; set; }
@@ -179,7 +201,9 @@ namespace Torrozo.Core.RT.Device.Unit
 
         public double Pressure => IO.AI[Io("gauge")].Value;
 
-        public bool IsInTolerance => !EnableTolerance || Mode != PressureCtrlMode.Pressure || Math.Abs(Pressure - PressureSetPoint) <= Number("tolerance", 50);
+        public bool IsInTolerance => !EnableTolerance ||
+                                     Mode != PressureCtrlMode.Pressure ||
+                                     Math.Abs(Pressure - PressureSetPoint) <= Number("tolerance", 50);
 
         public override object DeviceData => new AITThrottleValveData
         {

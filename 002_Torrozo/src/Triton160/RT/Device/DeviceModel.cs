@@ -28,7 +28,6 @@ namespace Torrozo.Triton160.RT.Device
         public static IoMfc MfcGas4 { get; set; }
         public static IoMfc MfcGas5 { get; set; }
         public static IoPump MainPump { get; set; }
-        public static IoBoostPump BoostPump { get; set; }
         public static IoRf Rf { get; set; }
         public static IoPressureControl PressureControl { get; set; }
         public static IoPressureMeter ChamberPressure { get; set; }
@@ -44,7 +43,8 @@ namespace Torrozo.Triton160.RT.Device
     /// </summary>
     public static class DEVICE
     {
-        private static readonly Dictionary<string, Func<int, object[], bool>> _operations = new Dictionary<string, Func<int, object[], bool>>();
+        private static readonly Dictionary<string, Func<int, object[], bool>> _operations =
+            new Dictionary<string, Func<int, object[], bool>>();
 
         public static bool CanDo(string operation) => _operations.ContainsKey(operation);
 
@@ -91,7 +91,8 @@ namespace Torrozo.Triton160.RT.Device
                 throw new Exception($"{modelFile} is not a {type} device model");
             foreach (var node in root.Elements())
             {
-                var device = (IoDevice)Activator.CreateInstance(typeof(IoDevice).Assembly.GetType(typeof(IoDevice).Namespace + "." + node.Name.LocalName, true), node);
+                var deviceClass = typeof(IoDevice).Assembly.GetType(typeof(IoDevice).Namespace + "." + node.Name.LocalName, true);
+                var device = (IoDevice)Activator.CreateInstance(deviceClass, node);
                 var model = (string)node.Attribute("model");
                 if (model != null)
                     typeof(DeviceModel).GetProperty(model).SetValue(null, device);

@@ -20,7 +20,8 @@ namespace Torrozo.Triton160.RT.Module
         public string Save(double beginPressure, double endPressure, double leakRate, int checkTimeSeconds, string status)
         {
             var id = Guid.NewGuid();
-            DB.Execute("INSERT INTO leak_check_data(id, time, begin_pressure, end_pressure, leak_rate, check_time, status) VALUES(@p0, now(), @p1, @p2, @p3, @p4, @p5)",
+            DB.Execute("INSERT INTO leak_check_data(id, time, begin_pressure, end_pressure, leak_rate, check_time, status) " +
+                       "VALUES(@p0, now(), @p1, @p2, @p3, @p4, @p5)",
                 id, beginPressure, endPressure, leakRate, checkTimeSeconds, status);
             return id.ToString();
         }

@@ -29,8 +29,14 @@ namespace Torrozo.Triton160.RT.WCF
     /// </summary>
     public class RecipeService : IRecipeService
     {
-        public string GetXmlRecipeList(string module, bool includeUsedRecipe) => Singleton<RecipeFileManager>.Instance.GetXmlRecipeList(ModuleName.System.ToString(), includeUsedRecipe);
+        public string GetXmlRecipeList(string module, bool includeUsedRecipe)
+        {
+            return Singleton<RecipeFileManager>.Instance.GetXmlRecipeList(ModuleName.System.ToString(), includeUsedRecipe);
+        }
 
-        public string GetRecipeByBarcode(string module, string barcode) => Singleton<RecipeFileManager>.Instance.GetRecipeByBarcode(ModuleName.System.ToString(), barcode);
+        public string GetRecipeByBarcode(string module, string barcode)
+        {
+            return Singleton<RecipeFileManager>.Instance.GetRecipeByBarcode(ModuleName.System.ToString(), barcode);
+        }
     }
 }

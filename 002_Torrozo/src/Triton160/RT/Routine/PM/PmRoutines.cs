@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using Torrozo.Core.RT.Device.Unit;
 using Torrozo.Core.RT.Event;
@@ -31,24 +30,41 @@ namespace Torrozo.Triton160.RT.Routine.PM
 
         protected static bool IsPumped => DeviceModel.MainPump.IsRunning && DeviceModel.ValveChamberPumping.Status;
 
-        protected static IoValve[] GasValves => new[] { DeviceModel.ValveMfc1, DeviceModel.ValveMfc2, DeviceModel.ValveMfc3, DeviceModel.ValveMfc4, DeviceModel.ValveMfc5 };
+        protected static IoValve[] GasValves => new[]
+        {
+            DeviceModel.ValveMfc1,
+            DeviceModel.ValveMfc2,
+            DeviceModel.ValveMfc3,
+            DeviceModel.ValveMfc4,
+            DeviceModel.ValveMfc5,
+        };
 
-        protected static Step Valve(IoValve valve, bool open) => Do($"{(open ? "open" : "close")} {valve.Name}", () => valve.TurnValve(open, out _), () => valve.Status == open);
+        protected static Step Valve(IoValve valve, bool open)
+        {
+            return Do($"{(open ? "open" : "close")} {valve.Name}", () => valve.TurnValve(open, out _), () => valve.Status == open);
+        }
 
-        protected static Step Pump(bool on) => Do($"main pump {(on ? "on" : "off")}", () => DeviceModel.MainPump.SetPump(on, out _), () => DeviceModel.MainPump.IsRunning == on);
+        protected static Step Pump(bool on)
+        {
+            var pump = DeviceModel.MainPump;
+            return Do($"main pump {(on ? "on" : "off")}", () => pump.SetPump(on, out _), () => pump.IsRunning == on);
+        }
 
         protected static Step RfOff() => Do("RF off", () => DeviceModel.Rf.Enable(false), () => !DeviceModel.Rf.IsRfOn);
 
         /// <summary>
         /// Down to System_PumpBasePressure within System_PumpTimeLimit seconds.
         /// </summary>
-        protected static IEnumerable<Step> PumpDown()
+        protected static List<Step> PumpDown()
         {
             var basePressure = SC.GetValue<double>("System_PumpBasePressure");
-            return new[]
+            var timeLimitMs = SC.GetValue<double>("System_PumpTimeLimit") * 1000;
+            return new List<Step>
             {
-                Valve(DeviceModel.ValveVent, false), Pump(true), Valve(DeviceModel.ValveChamberPumping, true),
-                Do("pump down to base pressure", () => true, () => Pressure <= basePressure, SC.GetValue<double>("System_PumpTimeLimit") * 1000),
+                Valve(DeviceModel.ValveVent, false),
+                Pump(true),
+                Valve(DeviceModel.ValveChamberPumping, true),
+                Do("pump down to base pressure", () => true, () => Pressure <= basePressure, timeLimitMs),
             };
         }
 
@@ -60,8 +76,9 @@ namespace Torrozo.Triton160.RT.Routine.PM
             var done = true;
             foreach (var mfc in DeviceModel.Mfcs)
                 done &= mfc.Ramp(0, 0);
-            foreach (var valve in GasValves.Concat(new[] { DeviceModel.ValveProcessGasFinal }))
+            foreach (var valve in GasValves)
                 done &= valve.TurnValve(false, out _);
+            done &= DeviceModel.ValveProcessGasFinal.TurnValve(false, out _);
             return done;
         }
 
@@ -69,26 +86,26 @@ namespace Torrozo.Triton160.RT.Routine.PM
                                           GasValves.All(v => !v.Status) &&
                                           !DeviceModel.ValveProcessGasFinal.Status;
 
-        protected static IEnumerable<Step> StopGas() => new[] { Do("gas off", GasOff, () => IsGasOff, 10000) };
+        protected static Step StopGas() => Do("gas off", GasOff, () => IsGasOff, 10000);
 
         /// <summary>
         /// Pumped down, then PurgeCycles times: fill with purge gas to PurgePressure and pump back down.
         /// </summary>
-        protected static IEnumerable<Step> CyclePurge()
+        protected static List<Step> CyclePurge()
         {
-            var steps = PumpDown().ToList();
+            var steps = PumpDown();
             var pumpBack = steps.Last();
             for (int i = 0; i < PurgeCycles; i++)
-                steps.AddRange(new[]
-                {
-                    Valve(DeviceModel.ValveChamberPumping, false), Valve(DeviceModel.ValveChamberPurge, true),
-                    Do("purge", () => true, () => Pressure >= PurgePressure, 30000),
-                    Valve(DeviceModel.ValveChamberPurge, false), Valve(DeviceModel.ValveChamberPumping, true), pumpBack,
-                });
+            {
+                steps.Add(Valve(DeviceModel.ValveChamberPumping, false));
+                steps.Add(Valve(DeviceModel.ValveChamberPurge, true));
+                steps.Add(Do("purge", () => true, () => Pressure >= PurgePressure, 30000));
+                steps.Add(Valve(DeviceModel.ValveChamberPurge, false));
+                steps.Add(Valve(DeviceModel.ValveChamberPumping, true));
+                steps.Add(pumpBack);
+            }
             return steps;
         }
-
-        protected static double Number(object value) => Convert.ToDouble(value, CultureInfo.InvariantCulture);
     }
 
     public class VentRountine : PmRoutine
@@ -99,11 +116,15 @@ namespace Torrozo.Triton160.RT.Routine.PM
 
         public Result Start(params object[] objs)
         {
-            return Run(StopGas().Concat(new[]
+            return Run(new[]
             {
-                RfOff(), Valve(DeviceModel.ValveChamberPumping, false), Do("open vent valve", () => DeviceModel.ValveVent.TurnValve(true, out _)),
-                Do("vent to atmosphere", () => true, () => Pressure >= VentPressure, 120000), Valve(DeviceModel.ValveVent, false),
-            }));
+                StopGas(),
+                RfOff(),
+                Valve(DeviceModel.ValveChamberPumping, false),
+                Do("open vent valve", () => DeviceModel.ValveVent.TurnValve(true, out _)),
+                Do("vent to atmosphere", () => true, () => Pressure >= VentPressure, 120000),
+                Valve(DeviceModel.ValveVent, false),
+            });
         }
 
         public override Result Abort()
@@ -134,7 +155,14 @@ namespace Torrozo.Triton160.RT.Routine.PM
         {
         }
 
-        public Result Start(params object[] objs) => Run(new[] { Valve(DeviceModel.ValveChamberPumping, false), Pump(false) });
+        public Result Start(params object[] objs)
+        {
+            return Run(new[]
+            {
+                Valve(DeviceModel.ValveChamberPumping, false),
+                Pump(false),
+            });
+        }
     }
 
     /// <summary>
@@ -150,16 +178,34 @@ namespace Torrozo.Triton160.RT.Routine.PM
         public Result Start(params object[] objs)
         {
             var mfcs = DeviceModel.Mfcs;
-            return Run(new[]
+            var valves = GasValves;
+            var steps = new List<Step>();
+            steps.Add(Do("chamber pumped", () => IsPumped));
+            steps.Add(Do("set flows", () => SetFlows(mfcs, objs)));
+            for (int i = 0; i < mfcs.Length; i++)
             {
-                Do("chamber pumped", () => IsPumped),
-                Do("set flows", () => Enumerable.Range(0, Math.Min(objs.Length, mfcs.Length)).All(i => mfcs[i].Ramp(Number(objs[i]), 0))),
-            }.Concat(Enumerable.Range(0, mfcs.Length).Select(i => Do($"{GasValves[i].Name} follows {mfcs[i].Name}", () => GasValves[i].TurnValve(mfcs[i].SetPoint > 0, out _), () => GasValves[i].Status == mfcs[i].SetPoint > 0)))
-            .Concat(new[]
+                var valve = valves[i];
+                var mfc = mfcs[i];
+                steps.Add(Do($"{valve.Name} follows {mfc.Name}",
+                             () => valve.TurnValve(mfc.SetPoint > 0, out _),
+                             () => valve.Status == mfc.SetPoint > 0));
+            }
+            steps.Add(Do("open final gas valve", () => DeviceModel.ValveProcessGasFinal.TurnValve(mfcs.Any(m => m.SetPoint > 0), out _)));
+            steps.Add(Do("flow stable", () => true, () => mfcs.All(m => Math.Abs(m.FeedBack - m.SetPoint) <= 0.02 * m.Scale), 30000));
+            return Run(steps);
+        }
+
+        /// <summary>
+        /// The given flows, in MFC order; false at the first MFC that refuses its setpoint.
+        /// </summary>
+        private static bool SetFlows(IoMfc[] mfcs, object[] flows)
+        {
+            for (int i = 0; i < Math.Min(flows.Length, mfcs.Length); i++)
             {
-                Do("open final gas valve", () => DeviceModel.ValveProcessGasFinal.TurnValve(mfcs.Any(m => m.SetPoint > 0), out _)),
-                Do("flow stable", () => true, () => mfcs.All(m => Math.Abs(m.FeedBack - m.SetPoint) <= 0.02 * m.Scale), 30000),
-            }));
+                if (!mfcs[i].Ramp(IoDevice.Num(flows[i]), 0))
+                    return false;
+            }
+            return true;
         }
 
         public override Result Abort()
@@ -175,7 +221,7 @@ namespace Torrozo.Triton160.RT.Routine.PM
         {
         }
 
-        public Result Start(params object[] objs) => Run(StopGas());
+        public Result Start(params object[] objs) => Run(new[] { StopGas() });
     }
 
     /// <summary>
@@ -189,8 +235,13 @@ namespace Torrozo.Triton160.RT.Routine.PM
 
         public Result Start(params object[] objs)
         {
-            var seconds = Number(objs[0]);
-            return Run(new[] { Do("RF on", () => DeviceModel.Rf.Enable(true), () => DeviceModel.Rf.IsRfOn), Wait("RF power on time", seconds * 1000), RfOff() });
+            var seconds = IoDevice.Num(objs[0]);
+            return Run(new[]
+            {
+                Do("RF on", () => DeviceModel.Rf.Enable(true), () => DeviceModel.Rf.IsRfOn),
+                Wait("RF power on time", seconds * 1000),
+                RfOff(),
+            });
         }
 
         public void AbortRf() => DeviceModel.Rf.Enable(false);
@@ -225,19 +276,18 @@ namespace Torrozo.Triton160.RT.Routine.PM
 
         public Result Start(params object[] objs)
         {
-            var seconds = objs.Length > 0 ? (int)Number(objs[0]) : 60;
-            return Run(PumpDown().Concat(new[]
+            var seconds = objs.Length > 0 ? (int)IoDevice.Num(objs[0]) : 60;
+            var steps = PumpDown();
+            steps.Add(Valve(DeviceModel.ValveChamberPumping, false));
+            steps.Add(Do("hold", () => { _beginPressure = Pressure; return true; }, null, seconds * 1000));
+            steps.Add(Do("keep leak rate", () =>
             {
-                Valve(DeviceModel.ValveChamberPumping, false),
-                Do("hold", () => { _beginPressure = Pressure; return true; }, null, seconds * 1000),
-                Do("keep leak rate", () =>
-                {
-                    var rate = (Pressure - _beginPressure) / (seconds / 60.0);
-                    Singleton<LeakCheckResultManager>.Instance.Save(_beginPressure, Pressure, rate, seconds, "Succeed");
-                    EV.PostMessage(Module, EventEnum.DefaultInformation, $"leak rate {rate:F2} mTorr/min");
-                    return true;
-                }),
+                var rate = (Pressure - _beginPressure) / (seconds / 60.0);
+                Singleton<LeakCheckResultManager>.Instance.Save(_beginPressure, Pressure, rate, seconds, "Succeed");
+                EV.PostMessage(Module, EventEnum.DefaultInformation, $"leak rate {rate:F2} mTorr/min");
+                return true;
             }));
+            return Run(steps);
         }
 
         public void AbortLeakCheck() => Abort();

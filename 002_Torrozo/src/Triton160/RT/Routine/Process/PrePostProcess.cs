@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using Torrozo.Core.Account;
 using Torrozo.Core.RT.Job;
 using Torrozo.Core.RT.Recipe;
@@ -63,8 +62,10 @@ namespace Torrozo.Triton160.RT.Routine.Process
 
         public Result Start(params object[] objs)
         {
-            var off = Do("RF and gas off", () => DeviceModel.Rf.Enable(false) & GasOff(), () => !DeviceModel.Rf.IsRfOn && IsGasOff, 10000);
-            return Run(new[] { off }.Concat(CyclePurge()));
+            var steps = new List<Step>();
+            steps.Add(Do("RF and gas off", () => DeviceModel.Rf.Enable(false) & GasOff(), () => !DeviceModel.Rf.IsRfOn && IsGasOff, 10000));
+            steps.AddRange(CyclePurge());
+            return Run(steps);
         }
 
         /// <summary>
