@@ -13,7 +13,12 @@ if ! command -v pg_ctlcluster >/dev/null; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql >/dev/null
 fi
-pg_ctlcluster 15 main start >/dev/null 2>&1 || pg_ctlcluster 15 main status >/dev/null
+# A server still being ended from an earlier run holds its socket lock for a moment: try the start again.
+for attempt in $(seq 30); do
+    pg_ctlcluster 15 main start >/dev/null 2>&1 || true
+    runuser -u postgres -- pg_isready -q && break
+    sleep 1
+done
 runuser -u postgres -- psql -qc "ALTER USER postgres PASSWORD 'postgres'"
 
 dotnet build Triton160.sln -nologo -v q
