@@ -53,8 +53,9 @@ namespace Torrozo.Core.RT.Routine
 
     /// <summary>
     /// A routine run as a sequence of steps: each step's action runs once, then its condition is
-    /// polled by Monitor until it holds (next step) or its time runs out (TIMEOUT). A refused action
-    /// fails the routine.
+    /// polled by Monitor until it holds (next step) or its time runs out (TIMEOUT). A step with no
+    /// condition goes on as soon as its action is accepted; a Wait step lasts its time. A refused
+    /// action fails the routine.
     /// </summary>
     public class SeqenecRoutine : CommonRoutine
     {
@@ -76,10 +77,16 @@ namespace Torrozo.Core.RT.Routine
 
         protected static Step Do(string name, Func<bool> action, Func<bool> until = null, double timeoutMs = 5000)
         {
-            return new Step { Name = name, Action = action, Until = until, TimeoutMs = timeoutMs };
+            return new Step { Name = name, Action = action, Until = until ?? (() => true), TimeoutMs = timeoutMs };
         }
 
-        protected static Step Wait(string name, double ms) => Do(name, () => true, null, ms);
+        /// <summary>
+        /// A step that lasts the given time once its action (none by default) is accepted.
+        /// </summary>
+        protected static Step Wait(string name, double ms, Func<bool> action = null)
+        {
+            return new Step { Name = name, Action = action ?? (() => true), TimeoutMs = ms };
+        }
 
         /// <summary>
         /// Starts the steps and runs as far as they go now. A start that did not fail answers RUN:

@@ -38,6 +38,8 @@ namespace Torrozo.Triton160.RT.Device
         {
             foreach (var device in IoDevice.All.ToArray())
                 device.Reset();
+            // The alarms were cleared before the reset, so an alarm standing at the next cycle is new.
+            _trigAlarm.CLK = false;
             return true;
         }
     }

@@ -279,7 +279,7 @@ namespace Torrozo.Triton160.RT.Routine.PM
             var seconds = objs.Length > 0 ? (int)IoDevice.Num(objs[0]) : 60;
             var steps = PumpDown();
             steps.Add(Valve(DeviceModel.ValveChamberPumping, false));
-            steps.Add(Do("hold", () => { _beginPressure = Pressure; return true; }, null, seconds * 1000));
+            steps.Add(Wait("hold", seconds * 1000, () => { _beginPressure = Pressure; return true; }));
             steps.Add(Do("keep leak rate", () =>
             {
                 var rate = (Pressure - _beginPressure) / (seconds / 60.0);
