@@ -190,7 +190,8 @@ namespace Torrozo.Triton160.RT.Routine.PM
                              () => valve.TurnValve(mfc.SetPoint > 0, out _),
                              () => valve.Status == mfc.SetPoint > 0));
             }
-            steps.Add(Do("open final gas valve", () => DeviceModel.ValveProcessGasFinal.TurnValve(mfcs.Any(m => m.SetPoint > 0), out _)));
+            steps.Add(Do("open final gas valve", () => DeviceModel.ValveProcessGasFinal.TurnValve(mfcs.Any(m => m.SetPoint > 0), out _),
+                         () => DeviceModel.ValveProcessGasFinal.Status == mfcs.Any(m => m.SetPoint > 0)));
             steps.Add(Do("flow stable", () => true, () => mfcs.All(m => Math.Abs(m.FeedBack - m.SetPoint) <= 0.02 * m.Scale), 30000));
             return Run(steps);
         }
