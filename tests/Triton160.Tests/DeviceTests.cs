@@ -70,8 +70,14 @@ namespace Triton160.Tests
             Assert.True(fab.StartJobRecord(lot, "Clean01", "PLASMA", "OP01"));
             Assert.False(fab.StartJobRecord(lot, "Clean01", "PLASMA", "OP01"));
             fab.EndJobRecord();
+            var next = lot.TrimEnd('/') + "-2";
+            var nextFile = Path.Combine("Logs", next + ".csv");
+            Assert.True(fab.StartJobRecord(next, "Clean01", "PLASMA", "OP01"));
+            fab.EndJobRecord();
 
             Assert.True(TestEnv.WaitFor(() => File.Exists(file) && File.ReadAllLines(file).Length == 3));
+            Assert.True(TestEnv.WaitFor(() => File.Exists(nextFile) && File.ReadAllLines(nextFile).Length == 3));
+            Assert.NotEqual("", File.ReadAllLines(nextFile)[1].Split(',')[6]);
             var rows = File.ReadAllLines(file).Skip(1).Select(l => l.Split(',')).ToList();
             Assert.NotEqual("", rows[0][6]);
             Assert.NotEqual("", rows[1][7]);

@@ -12,15 +12,17 @@ namespace Triton160.Tests
     public class JCFabAutoTests
     {
         [Fact]
-        public void GetRecipeByLot_TwoLots_GivesTheFirstLotsRecipe()
+        public void GetRecipeByLot_TwoLots_GivesTheFirstLotsRecipe_AndANextBatchItsOwn()
         {
-            Assert.Equal("Ash02", new JCFabAuto().GetRecipeByLot(new List<string> { "LOT-C003", "LOT-A001" }));
+            var jc = new JCFabAuto();
+            Assert.Equal("Ash02", jc.GetRecipeByLot(new List<string> { "LOT-C003", "LOT-A001" }));
+            Assert.Equal("Clean01", jc.GetRecipeByLot(new List<string> { "LOT-B002" }));
         }
 
         [Fact]
         public void CheckIn_SendsLotsComponentsAndTags_ThenCheckOutClosesThatBatch()
         {
-            var jc = new JCFabAuto { m_userId = "OP01", m_lotList = new List<string> { "LOT-A001", "LOT-B002" } };
+            var jc = new JCFabAuto { m_userId = "OP 01+A", m_lotList = new List<string> { "LOT-A001", "LOT-B002" } };
             jc.GetRecipeByLot(jc.m_lotList);
 
             Assert.True(jc.CheckIn());
@@ -29,11 +31,13 @@ namespace Triton160.Tests
             Assert.Equal("A001-01,A001-02,B002-01", (string)checkIn["sComponents"]);
             Assert.Equal("T1,T2", (string)checkIn["sLotTags"]);
             Assert.Equal("Clean01", (string)checkIn["recipe"]);
+            Assert.Equal("OP 01+A", (string)checkIn["userID"]);
 
             Assert.True(jc.CheckOut());
             var checkOut = TestEnv.Saved("checkout").Last();
             Assert.Equal((string)checkIn["batchID"], (string)checkOut["batchID"]);
-            Assert.Equal("OP01", (string)checkOut["userId"]);
+            Assert.Equal("OP 01+A", (string)checkOut["userId"]);
+            Assert.False(jc.CheckOut());
         }
 
         [Fact]
@@ -48,6 +52,7 @@ namespace Triton160.Tests
                 var jc = new JCFabAuto { m_userId = "OP01", m_lotList = new List<string> { "LOT-A001" } };
                 Assert.Equal(string.Empty, jc.GetRecipeByLot(jc.m_lotList));
                 Assert.False(jc.CheckIn());
+                Assert.False(jc.CheckOut());
             });
         }
 

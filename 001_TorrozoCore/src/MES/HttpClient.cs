@@ -15,8 +15,8 @@ namespace Torrozo.Core.MES
     class HttpClient
     {
         /// <summary>
-        /// Returns the response body. On any exception it returns the exception message instead, so
-        /// a non-empty result does not by itself mean the server answered.
+        /// Returns the response body. On any exception, such as no answer within the timeout or an
+        /// error status, it returns string.Empty, so a non-empty result means the server answered.
         /// </summary>
         public static string HttpPost(string url, IDictionary<string, string> para)
         {
@@ -32,17 +32,17 @@ namespace Torrozo.Core.MES
                 http.Timeout = 1000 * 1;
                 StringBuilder builder = new StringBuilder();
                 int i = 0;
-                // Pairs are joined as key=value with '&' before every pair except the first. For
-                // example, {lot: A1, userID: u1} gives "lot=A1&userID=u1".
+                // Pairs are joined as key=value with '&' before every pair except the first, each value
+                // URL-encoded. For example, {lot: A1, userID: u 1} gives "lot=A1&userID=u+1".
                 foreach (string key in para.Keys)
                 {
                     if (i > 0)
                     {
-                        builder.AppendFormat("&{0}={1}", key, para[key]);
+                        builder.AppendFormat("&{0}={1}", key, WebUtility.UrlEncode(para[key]));
                     }
                     else
                     {
-                        builder.AppendFormat("{0}={1}", key, para[key]);
+                        builder.AppendFormat("{0}={1}", key, WebUtility.UrlEncode(para[key]));
                     }
                     i++;
                 }
@@ -51,7 +51,8 @@ namespace Torrozo.Core.MES
                 // before the request stream is opened.
                 http.ContentLength = data.Length;
 
-                http.GetRequestStream().Write(data, 0, data.Length);
+                using (Stream stream = http.GetRequestStream())
+                    stream.Write(data, 0, data.Length);
 
                 HttpWebResponse response = (HttpWebResponse)http.GetResponse();
 
@@ -60,9 +61,9 @@ namespace Torrozo.Core.MES
                     return rd.ReadToEnd();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ex.Message;
+                return string.Empty;
             }
         }
 
@@ -92,8 +93,8 @@ namespace Torrozo.Core.MES
         }
 
         /// <summary>
-        /// Uses a 2000 ms timeout. As in HttpPost, a failure returns the exception message rather
-        /// than throwing.
+        /// Uses a 2000 ms timeout. As in HttpPost, a failure returns string.Empty rather than
+        /// throwing.
         /// </summary>
         public static string HttpGet(string url)
         {
@@ -111,9 +112,9 @@ namespace Torrozo.Core.MES
                     return result;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                result = e.Message;
+                result = string.Empty;
             }
             return result;
 

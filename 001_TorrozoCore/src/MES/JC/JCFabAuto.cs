@@ -52,8 +52,8 @@ namespace Torrozo.Core.MES.JC
 
 
     /// <summary>
-    /// Lot replies are appended to m_lotInformationList, and this class never clears that list.
-    /// CheckIn uses every stored reply.
+    /// Lot replies are kept in m_lotInformationList, which GetRecipeByLot clears before each new
+    /// batch of lots. CheckIn uses every stored reply.
     /// </summary>
     public class JCFabAuto : FabAutoComm
     {
@@ -83,6 +83,7 @@ namespace Torrozo.Core.MES.JC
         {
             try
             {
+                m_lotInformationList.Clear();
                 list.ForEach(x =>
                {
                    string URL = "http://api.lotservice.example/WIP/GetLotByLot";
@@ -155,11 +156,11 @@ namespace Torrozo.Core.MES.JC
                     }
                 });
 
+                int lotCount = 0;
                 m_lotList.ForEach(lot =>
                 {
-                    // The last lot is found by string equality. A duplicate of it therefore gets
-                    // no comma: ["A","B","A"] gives "AB,A".
-                    if (lot == m_lotList[m_lotList.Count - 1])
+                    // The last lot is found by its position, so ["A","B","A"] gives "A,B,A".
+                    if (++lotCount == m_lotList.Count)
                     {
                         sLots.Append(lot);
                     }
@@ -180,9 +181,10 @@ namespace Torrozo.Core.MES.JC
                 if (result != "")  //判断是否有响应数据
                 {
                     var response = JsonConvert.DeserializeObject<CheckInInformation>(result); //获取响应数据（json）
+                    if (!response.Success || !response.IsSuccess)
+                        return false;
 
-                    // Kept for CheckOut. A reply that is not JSON, such as an exception message,
-                    // throws and returns false.
+                    // Kept for CheckOut. A reply that is not JSON throws and returns false.
                     m_batchID = response.data.BATCHID;
 
                     return true;
@@ -197,8 +199,8 @@ namespace Torrozo.Core.MES.JC
 
 
         /// <summary>
-        /// Sends the batch id from the last successful CheckIn. Any non-empty reply returns true,
-        /// because the body is not parsed.
+        /// Sends the batch id from the last successful CheckIn. True only when the reply's success
+        /// flags are both "true".
         /// </summary>
         public override bool CheckOut()
         {
@@ -213,7 +215,9 @@ namespace Torrozo.Core.MES.JC
                 var result = HttpClient.HttpPost(URL, parameters);
                 if (result != "")  //判断是否有响应数据
                 {
-                    return true;
+                    var response = JsonConvert.DeserializeObject<CheckOutInformation>(result);
+                    return string.Equals(response.Success, "true", StringComparison.OrdinalIgnoreCase)
+                        && string.Equals(response.IsSuccess, "true", StringComparison.OrdinalIgnoreCase);
                 }
                 return false;
             }

@@ -108,11 +108,12 @@ namespace Torrozo.Core.MES.SELDELIN
         private static string m_operation;
         private static string m_operatorId;
         private static List<JobRecord> records;
+        private static Task _export;
         private static string dateTimeStr;
 
         /// <summary>
-        /// Returns null when the reply is empty or cannot be parsed. Because HttpGet returns an
-        /// exception message on failure, a network error also ends as null here.
+        /// Returns null when the reply is empty or cannot be parsed. Because HttpGet returns
+        /// string.Empty on failure, a network error also ends as null here.
         /// </summary>
         public override ResponseResult GetRecipeByMultipleLot(List<string> list, string machineNumber, string machineType, string webApi)
         {
@@ -126,12 +127,12 @@ namespace Torrozo.Core.MES.SELDELIN
                 requestRecipe.MachineType = machineType;
                 requestRecipes.Add(requestRecipe);
             }
-            // The JSON array goes into the query string as-is. For lots L1 and L2 it reads
-            // strQuery=[{"LotId":"L1",...},{"LotId":"L2",...}].
+            // The JSON array goes into the query string URL-encoded. For lots L1 and L2 it reads
+            // strQuery=[{"LotId":"L1",...},{"LotId":"L2",...}] once decoded.
             var url = webApi + "/api/mes/GetRecipeByMultipleLot?strQuery={0}";           
             var requestData = JsonConvert.SerializeObject(requestRecipes);
             LOG.Info("GetRecipeByMultipleLot|" + string.Format(url, requestData) );
-            string results = HttpClient.HttpGet(string.Format(url, requestData));
+            string results = HttpClient.HttpGet(string.Format(url, Uri.EscapeDataString(requestData)));
 
             LOG.Info("GetRecipeByMultipleLot|" + results);
 
@@ -250,6 +251,8 @@ namespace Torrozo.Core.MES.SELDELIN
             LOG.Info("StartJobRecord|start|" + lotId+ "|" +receipeName);
             if (jobStart)
                 return false;
+            // The previous job's export reads the lot id and the rows, so it finishes first.
+            _export?.Wait();
 
             jobStart = true;
             m_LotId = lotId;
@@ -333,18 +336,18 @@ namespace Torrozo.Core.MES.SELDELIN
 
         /// <summary>
         /// async void, so EndJobRecord returns before the files are written, and the caller cannot
-        /// observe an error. Both export methods catch their own exceptions, so records is cleared
-        /// even if one write fails.
+        /// observe an error; the next StartJobRecord waits for it. Both export methods catch their
+        /// own exceptions, so records is cleared even if one write fails.
         /// </summary>
         private async void saveToWanpan()
         {
-            await Task.Run(() =>
+            await (_export = Task.Run(() =>
             {
                 dateTimeStr = DateTime.Now.ToString("yyyyMMddHHmm");
                 Export2CsvLocalFile();
                 Export2CsvWanPanFile();
                 records.Clear();
-            });
+            }));
 
         }
         /// <summary>
