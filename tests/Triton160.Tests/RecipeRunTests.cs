@@ -96,6 +96,9 @@ namespace Triton160.Tests
             var steps = Steps(lot).Select(s => (string)s[0] + " " + s[2]).ToList();
             Assert.Contains(steps, s => s.StartsWith("FormulatedRunSkipStep"));
             Assert.Contains(steps, s => s.EndsWith("aborted in step 2"));
+            Assert.Contains("RecipeAbort recipe aborted", steps);
+            Assert.True(TestEnv.WaitFor(() => DB.Query("SELECT status FROM process_data WHERE lot_id = @p0 " +
+                                                        "AND process_end_time IS NOT NULL", lot).Any(r => r[0].Equals("Aborted"))));
         }
 
         [Fact]

@@ -72,8 +72,8 @@ namespace Torrozo.RT
         /// </summary>
         ~RtApplication()
         {
-            // Runs on the finalizer thread; the exit path in ConfirmExit calls Environment.Exit,
-            // so this may be the only place managers are terminated.
+            // Runs on the finalizer thread, if at all; the exit path in ConfirmExit terminates the
+            // managers itself before it calls Environment.Exit.
             this.Terminate();
         }
 
@@ -235,7 +235,16 @@ namespace Torrozo.RT
             {
                 // Waits one second so that an instance that is just exiting can release the mutex
                 // before this launch gives up.
-                if (!_mutex.WaitOne(1000))
+                try
+                {
+                    result = _mutex.WaitOne(1000);
+                }
+                catch (System.Threading.AbandonedMutexException)
+                {
+                    // The instance that held it ended without releasing it; this launch owns it now.
+                    result = true;
+                }
+                if (!result)
                 {
                     string strErr = appName + " is already running，can not start again";
                     MessageBox.Show(strErr, appName + " Launch Failed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -283,8 +292,8 @@ namespace Torrozo.RT
 
                 UserLoginView.StopUpdate();
 
-                // Exits without calling Terminate; shutdown of the managers is left to the
-                // finalizer, if it runs.
+                // The managers are shut down here, before the process exits.
+                this.Terminate();
                 Environment.Exit(0);
             }
         }

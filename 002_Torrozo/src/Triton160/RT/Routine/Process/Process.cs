@@ -37,6 +37,7 @@ namespace Torrozo.Triton160.RT.Routine.Process
         private string _previousRecipeName;
         private string _processCompleteInfo;
         private bool _isProcessCompleted;
+        private bool _isAborted;
 
         private List<RecipeStep> _recipeStepList = new List<RecipeStep>();
 
@@ -372,6 +373,7 @@ namespace Torrozo.Triton160.RT.Routine.Process
             ProcessRecorder.Instance.UpdateProcessStatus(PMEntity.Instance.CurrentRunningJob.RecipeRunId, JobStatus.Processing);
 
             _state = RecipeEngineState.ExecStep;
+            _isAborted = false;
             return Result.RUN;
         }
 
@@ -405,13 +407,13 @@ string.Format(Torrozo.RT.Properties.Resources.Process_Exit_0RecipeWasAborted, Mo
             }
             
             TimeSpan timeSpan = (DateTime.Now - RecipeStartTime);
-            // Hours are rounded by Convert.ToInt32, so 1 h 40 min shows as 2:40:0.
-            string totalTime = string.Format("{0}:{1}:{2}", Convert.ToInt32(timeSpan.TotalHours), timeSpan.Minutes, timeSpan.Seconds);
+            // Whole hours, so 1 h 40 min shows as 1:40:0.
+            string totalTime = string.Format("{0}:{1}:{2}", (int)timeSpan.TotalHours, timeSpan.Minutes, timeSpan.Seconds);
 
             var jobInfo = PMEntity.Instance.CurrentRunningJob;
-            // Completion is decided only by the final state. Error, or an exit before completion,
-            // is reported as an abort.
-            _isProcessCompleted = _state == RecipeEngineState.RecipeCompleted;
+            // Completion is decided by the final state. Error, an abort, or an exit before
+            // completion, is reported as an abort.
+            _isProcessCompleted = _state == RecipeEngineState.RecipeCompleted && !_isAborted;
             if (_isProcessCompleted)
             {
                 ProcessRecorder.Instance.AddRecord(jobInfo.RecipeRunId, CarrierDataType.Process, totalTime, "recipe finished");
@@ -732,9 +734,10 @@ string.Format(Torrozo.RT.Properties.Resources.Process_Exit_0RecipeWasAborted, Mo
             // before being forced to completed.
             ResumeRecipe();
 
-            // Setting RecipeCompleted makes Monitor return CLEAR on its next cycle. Exit then
-            // reports completion, not abort, because it reads this state.
+            // Setting RecipeCompleted makes Monitor return CLEAR on its next cycle. Exit still
+            // reports an abort, because it reads _isAborted too.
             _state = RecipeEngineState.RecipeCompleted;
+            _isAborted = true;
             CalcEstimatedRecipeEndTime();
 
             StopRamp();
