@@ -1127,8 +1127,9 @@ namespace Triton160.UI.ViewModel
                         MessageBox.Show(string.Format(Resources.OverviewViewModel_DoGasFlow_PressureControlMode0IsNotValidShouldSelectFirst, ThrottleValveModeSetPoint));
                         return;
                     }
-                    double tvPressureSetPoint = Convert.ToDouble(string.IsNullOrEmpty(ThrottleValvePressureSetPoint) ? "0.0" : ThrottleValvePressureSetPoint);
-                    double tvPositionSetPoint = Convert.ToDouble(string.IsNullOrEmpty(ThrottleValvePositionSetPoint) ? "0.0" : ThrottleValvePositionSetPoint);
+                    // Text that is not a number becomes -1, which the range checks below reject.
+                    double tvPressureSetPoint = (double.TryParse(ThrottleValvePressureSetPoint, out tvPressureSetPoint)) ? tvPressureSetPoint : -1;
+                    double tvPositionSetPoint = (double.TryParse(ThrottleValvePositionSetPoint, out tvPositionSetPoint)) ? tvPositionSetPoint : -1;
                     if (mode == PressureCtrlMode.Pressure)
                     {
                         // Pressure must lie in 0 to 756000 inclusive.
@@ -1153,17 +1154,18 @@ namespace Triton160.UI.ViewModel
                     }
                 }
 
-                var objs = new object[] {Convert.ToDouble(string.IsNullOrEmpty(Mfc1SetPoint)?"0.0":Mfc1SetPoint),
-                                         Convert.ToDouble(string.IsNullOrEmpty(Mfc2SetPoint)?"0.0":Mfc2SetPoint),
-                                         Convert.ToDouble(string.IsNullOrEmpty(Mfc3SetPoint)?"0.0":Mfc3SetPoint),
-                                         Convert.ToDouble(string.IsNullOrEmpty(Mfc4SetPoint)?"0.0":Mfc4SetPoint),
-                                         Convert.ToDouble(string.IsNullOrEmpty(Mfc5SetPoint)?"0.0":Mfc5SetPoint),
-                                         Convert.ToDouble(string.IsNullOrEmpty(Vapor1SetPoint)?"0.0":Vapor1SetPoint)
+                Func<string, object> flow = text => string.IsNullOrEmpty(text) ? 0.0 : double.TryParse(text, out double value) ? value : -1.0;
+                var objs = new object[] {flow(Mfc1SetPoint),
+                                         flow(Mfc2SetPoint),
+                                         flow(Mfc3SetPoint),
+                                         flow(Mfc4SetPoint),
+                                         flow(Mfc5SetPoint),
+                                         flow(Vapor1SetPoint)
                                          };
-                // At least one of MFC1–5 or Vapor1 must be above zero, for example all "0.0" shows
-                // the message and nothing starts. The order of the array is the order StartGasFlow
-                // receives.
-                if (!Array.Exists(objs, x => (double)x > 0))
+                // At least one of MFC1–5 or Vapor1 must be above zero and none below it (text that
+                // is not a number counts as below), for example all "0.0" shows the message and
+                // nothing starts. The order of the array is the order StartGasFlow receives.
+                if (!Array.Exists(objs, x => (double)x > 0) || Array.Exists(objs, x => (double)x < 0))
                 {
                     MessageBox.Show(string.Format(Resources.OverviewViewModel_DoGasFlow_SetFlowValueBeforeFlowingGas));
                 }
@@ -1183,11 +1185,12 @@ namespace Triton160.UI.ViewModel
             else
             {
                 var errMsgs = new List<string>();
-                double power = Convert.ToDouble(string.IsNullOrEmpty(RfPowerSetPoint) ? "0.0" : RfPowerSetPoint);
-                double frequency = Convert.ToDouble(string.IsNullOrEmpty(RfFrequencySetPoint) ? "0.0" : RfFrequencySetPoint);
-                double duty = Convert.ToDouble(string.IsNullOrEmpty(RfDutySetPoint) ? "0.0" : RfDutySetPoint);
-                double c1Position = Convert.ToDouble(string.IsNullOrEmpty(RfMatchPositionC1SetPoint) ? "0.0" : RfMatchPositionC1SetPoint);
-                double c2Position = Convert.ToDouble(string.IsNullOrEmpty(RfMatchPositionC2SetPoint) ? "0.0" : RfMatchPositionC2SetPoint);
+                // Text that is not a number becomes -1, which the range checks below reject.
+                double power = (double.TryParse(RfPowerSetPoint, out power)) ? power : -1;
+                double frequency = (double.TryParse(RfFrequencySetPoint, out frequency)) ? frequency : -1;
+                double duty = (double.TryParse(RfDutySetPoint, out duty)) ? duty : -1;
+                double c1Position = (double.TryParse(RfMatchPositionC1SetPoint, out c1Position)) ? c1Position : -1;
+                double c2Position = (double.TryParse(RfMatchPositionC2SetPoint, out c2Position)) ? c2Position : -1;
 
                 // Continuous is the default value, but an unknown mode string still adds an error,
                 // so nothing is sent for it.
@@ -1214,9 +1217,9 @@ namespace Triton160.UI.ViewModel
                 }
                 // Power is bounded by the RF generator's own ScalePower, for example 0 to 300 when
                 // ScalePower is 300.
-                if (string.IsNullOrEmpty(RfPowerSetPoint) || power < 0 || power > Rf.ScalePower)
+                if (string.IsNullOrEmpty(RfPowerSetPoint) || power < 0 || Rf == null || power > Rf.ScalePower)
                 {
-                    errMsgs.Add(string.Format(Resources.OverviewViewModel_DoRfPower_Power0IsNotValidShouldBeIn0And1, RfPowerSetPoint, Rf.ScalePower));
+                    errMsgs.Add(string.Format(Resources.OverviewViewModel_DoRfPower_Power0IsNotValidShouldBeIn0And1, RfPowerSetPoint, Rf?.ScalePower));
                 }
                 // Frequency and duty are checked only in pulse mode, where they are sent.
                 if (mode == RfMode.Pulse)
@@ -1314,7 +1317,7 @@ namespace Triton160.UI.ViewModel
                 Triton160UiSystem.Instance.WCF.Invoker.DoOperation(TritonOperation.Pump.ToString());
             else
             {
-                double baseP = string.IsNullOrEmpty(BasePressureSetPoint) ? 0 : Convert.ToDouble(BasePressureSetPoint);
+                double baseP = (double.TryParse(BasePressureSetPoint, out baseP)) ? baseP : 0;
                 // Both limits are open intervals, for example 0.01 and 1000 are both rejected for
                 // base pressure. The pump time limit's upper bound is 1200.
                 if (baseP <= 0.01 || baseP >= 1000)
@@ -1322,7 +1325,7 @@ namespace Triton160.UI.ViewModel
                     MessageBox.Show(string.Format(Resources.OverviewViewModel_DoPump_BasePressure0IsNotValidShouldBeIn0And1000, baseP));
                     return;
                 }
-                double pumpLimit = string.IsNullOrEmpty(PumpLimitSetPoint) ? 0 : Convert.ToDouble(PumpLimitSetPoint);
+                double pumpLimit = (double.TryParse(PumpLimitSetPoint, out pumpLimit)) ? pumpLimit : 0;
                 if (pumpLimit <= 0.01 || pumpLimit >= 1200)
                 {
                     MessageBox.Show(string.Format(Resources.OverviewViewModel_DoPump_PumpLimitPressure0IsNotValidShouldBeIn0And1000, pumpLimit));
@@ -1332,7 +1335,7 @@ namespace Triton160.UI.ViewModel
                 // controlled booster, before pumping starts.
                 if (BoostPump!= null && SCLocal.PressureControlConfig.EnableBoosterPump && SCLocal.PressureControlConfig.IsIndependentControl)
                 {
-                    double setPoint = Convert.ToDouble(string.IsNullOrEmpty(BoostPumpPressureSetPoint) ? "0.0" : BoostPumpPressureSetPoint);
+                    double setPoint = (double.TryParse(BoostPumpPressureSetPoint, out setPoint)) ? setPoint : -1;
                     if (string.IsNullOrEmpty(BoostPumpPressureSetPoint) || setPoint < 0 || setPoint > 1000)
                     {
                         MessageBox.Show(string.Format(Resources.OverviewViewModel_DoPump_Pressure0IsNotValidShouldBeIn0And1000, BoostPumpPressureSetPoint));
@@ -1479,7 +1482,7 @@ namespace Triton160.UI.ViewModel
             if (IsAuto)
             {
                 List<string> ListR = new List<string>(Barcodes);
-                if (this.OperatorInputText == "")
+                if (string.IsNullOrEmpty(this.OperatorInputText))
                 {
                     return;
                 }
