@@ -18,16 +18,16 @@ if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null; then
 fi
 pg_ctlcluster 15 main start >/dev/null 2>&1 || pg_ctlcluster 15 main status >/dev/null
 runuser -u postgres -- psql -qc "ALTER USER postgres PASSWORD 'postgres'"
-[ -f 002_Torrozo/bin/Debug/net48/Triton160.RT.exe ] || dotnet build Triton160.sln -nologo -v q
+[ -f Torrozo.RT/bin/Debug/net48/Triton160.RT.exe ] || dotnet build Triton160.sln -nologo -v q
 
-python3 stubs/plc/plc_server.py 002_Torrozo/Config/_ioDefineTriton160.xml &
+python3 stubs/plc/plc_server.py Torrozo.RT/Config/_ioDefineTriton160.xml &
 stubs=$!
 python3 stubs/mes/mes_server.py 18080 2>/dev/null &
 stubs="$stubs $!"
 trap 'kill $stubs 2>/dev/null || true' EXIT
 
 export MONO_IOMAP=all http_proxy=http://127.0.0.1:18080
-cd 002_Torrozo/bin/Debug/net48
+cd Torrozo.RT/bin/Debug/net48
 if [ -n "${DISPLAY:-}" ]; then
     mono Triton160.RT.exe
 else

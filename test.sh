@@ -25,7 +25,7 @@ dotnet build Triton160.sln -nologo -v q
 
 python3 stubs/mes/mes_server.py 18080 2>/dev/null &
 stubs=$!
-python3 stubs/plc/plc_server.py 002_Torrozo/Config/_ioDefineTriton160.xml &
+python3 stubs/plc/plc_server.py Torrozo.RT/Config/_ioDefineTriton160.xml &
 stubs="$stubs $!"
 trap 'kill $stubs 2>/dev/null || true' EXIT
 sleep 1
