@@ -930,7 +930,7 @@ namespace Triton160.UI.ViewModel
                 InvokePropertyChanged("RfMatchProcessModeSetPoint");
             }
             _hzOverviewView = hzOverviewView;
-            GlobalObserver.Instance.OnIsAutoRaiseCahnged += (isAuto) =>
+            GlobalObserver.Instance.OnIsAutoRaiseChanged += (isAuto) =>
             {
                 IsAuto = isAuto;
             };

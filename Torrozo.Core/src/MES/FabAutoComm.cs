@@ -44,7 +44,7 @@ namespace Torrozo.Core.MES
 
         public virtual bool SaveMachineStatusRecord(int State) => true;
 
-        public virtual bool StartJobRecord(string lotId = "", string receipeName = "", string operation = "", string operatorId = "")
+        public virtual bool StartJobRecord(string lotId = "", string recipeName = "", string operation = "", string operatorId = "")
         {
             return true;
         }

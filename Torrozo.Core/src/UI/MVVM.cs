@@ -137,7 +137,7 @@ namespace Torrozo.Core.Observer
     using Torrozo.Core.Util;
 
     /// <summary>
-    /// Watches the RT's auto/manual mode ("PM.AutoMode") and raises OnIsAutoRaiseCahnged when it
+    /// Watches the RT's auto/manual mode ("PM.AutoMode") and raises OnIsAutoRaiseChanged when it
     /// changes, and once with the first value read.
     /// </summary>
     public class GlobalObserver
@@ -149,7 +149,7 @@ namespace Torrozo.Core.Observer
 
         public static GlobalObserver Instance => _instance.Value;
 
-        public event Action<bool> OnIsAutoRaiseCahnged;
+        public event Action<bool> OnIsAutoRaiseChanged;
 
         private GlobalObserver()
         {
@@ -165,7 +165,7 @@ namespace Torrozo.Core.Observer
                 if (isAuto != _isAuto)
                 {
                     _isAuto = isAuto;
-                    OnIsAutoRaiseCahnged?.Invoke(isAuto);
+                    OnIsAutoRaiseChanged?.Invoke(isAuto);
                 }
             }
             catch (Exception ex)

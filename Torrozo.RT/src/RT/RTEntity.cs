@@ -253,7 +253,7 @@ namespace Torrozo.RT
                         result = PostMsg<PMEntity, PMEntity.MSG>(PMEntity.MSG.RecipeSkipStep, out reason);
                         break;
                     case TritonOperation.OP_RECIPE_ABORT:
-                        result = PostMsg<PMEntity, PMEntity.MSG>(PMEntity.MSG.RciepeAbort, out reason);
+                        result = PostMsg<PMEntity, PMEntity.MSG>(PMEntity.MSG.RecipeAbort, out reason);
                         break;
                     case TritonOperation.OP_LEAKCHECK:
                         result = PostMsg<PMEntity, PMEntity.MSG>(PMEntity.MSG.LeakCheck, out reason, args);

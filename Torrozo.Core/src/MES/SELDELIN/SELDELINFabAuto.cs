@@ -11,7 +11,7 @@ namespace Torrozo.Core.MES.SELDELIN
 {
     /// <summary>
     /// One CSV row per sample. StartTime is set only on the row added by StartJobRecord, and
-    /// EndtTime only on the row added by EndJobRecord.
+    /// EndTime only on the row added by EndJobRecord.
     /// </summary>
     public class JobRecord
     {
@@ -19,11 +19,11 @@ namespace Torrozo.Core.MES.SELDELIN
         public string MachineNumber { get; set; }
         public string MachineType { get; set; }
         public string OperatorId { get; set; }
-        public string ReceipeName { get; set; }
+        public string RecipeName { get; set; }
         public string StartTime { get; set; }
-        public string EndtTime { get; set; }
+        public string EndTime { get; set; }
         public string OxygenConcentration { get; set; }
-        public string CharmberPressure { get; set; }
+        public string ChamberPressure { get; set; }
         public string Power { get; set; }
 
         public string Operation { get; set; }
@@ -97,7 +97,7 @@ namespace Torrozo.Core.MES.SELDELIN
         private static bool jobStart = false;
         private static PeriodicJob _thread;
         private static string m_LotId;
-        private static string m_ReceipeName;
+        private static string m_RecipeName;
         /// <summary>
         /// m_machineNumber, m_machineType and m_wanPanPath are read from config the first time they
         /// are needed. Later config changes are not picked up by this process.
@@ -245,10 +245,10 @@ namespace Torrozo.Core.MES.SELDELIN
         /// Returns false and changes nothing if a job is already running. Otherwise it records one
         /// start-marked sample at once and then one sample every 30000 ms (30 s).
         /// </summary>
-        public override bool StartJobRecord(string lotId = "", string receipeName = "", string operation="", string operatorId = "")
+        public override bool StartJobRecord(string lotId = "", string recipeName = "", string operation="", string operatorId = "")
         {
 
-            LOG.Info("StartJobRecord|start|" + lotId+ "|" +receipeName);
+            LOG.Info("StartJobRecord|start|" + lotId+ "|" +recipeName);
             if (jobStart)
                 return false;
             // The previous job's export reads the lot id and the rows, so it finishes first.
@@ -256,7 +256,7 @@ namespace Torrozo.Core.MES.SELDELIN
 
             jobStart = true;
             m_LotId = lotId;
-            m_ReceipeName = receipeName;
+            m_RecipeName = recipeName;
             m_operation = operation;
             m_operatorId = operatorId;
             // The list is cleared rather than replaced, so the previous job's rows never reach the
@@ -299,15 +299,15 @@ namespace Torrozo.Core.MES.SELDELIN
             if (start)
                 jobRecord.StartTime = DateTime.Now.ToString();
             if (end)
-                jobRecord.EndtTime = DateTime.Now.ToString();
+                jobRecord.EndTime = DateTime.Now.ToString();
 
-            jobRecord.CharmberPressure = Core.RT.IOCore.IO.AI["AI_Chamber_real_pressure_fb_"].Value.ToString();
+            jobRecord.ChamberPressure = Core.RT.IOCore.IO.AI["AI_Chamber_real_pressure_fb_"].Value.ToString();
             jobRecord.OxygenConcentration = Core.RT.IOCore.IO.AI["AI_MFC1_real_flow__fb"].Value.ToString();
             jobRecord.Power = Core.RT.IOCore.IO.AI["AI_RF_forward_power_fb"].Value.ToString();
             jobRecord.LotId = m_LotId;
             jobRecord.MachineNumber = m_machineNumber;
             jobRecord.MachineType = m_machineType;
-            jobRecord.ReceipeName = m_ReceipeName;
+            jobRecord.RecipeName = m_RecipeName;
             jobRecord.Operation = m_operation;
             jobRecord.OperatorId = m_operatorId;
             records.Add(jobRecord);
@@ -382,15 +382,15 @@ namespace Torrozo.Core.MES.SELDELIN
                         sw.Write(",");
                         sw.Write(item.MachineType);
                         sw.Write(",");
-                        sw.Write(item.ReceipeName);
+                        sw.Write(item.RecipeName);
                         sw.Write(",");
                         sw.Write(item.StartTime);
                         sw.Write(",");
-                        sw.Write(item.EndtTime);
+                        sw.Write(item.EndTime);
                         sw.Write(",");
                         sw.Write(item.OxygenConcentration);
                         sw.Write(",");
-                        sw.Write(item.CharmberPressure);
+                        sw.Write(item.ChamberPressure);
                         sw.Write(",");
                         sw.Write(item.Power);
                         // Data rows end with "\n". The header line uses WriteLine, which ends it
@@ -443,15 +443,15 @@ namespace Torrozo.Core.MES.SELDELIN
                         sw.Write(",");
                         sw.Write(item.MachineType);
                         sw.Write(",");
-                        sw.Write(item.ReceipeName);
+                        sw.Write(item.RecipeName);
                         sw.Write(",");
                         sw.Write(item.StartTime);
                         sw.Write(",");
-                        sw.Write(item.EndtTime);
+                        sw.Write(item.EndTime);
                         sw.Write(",");
                         sw.Write(item.OxygenConcentration);
                         sw.Write(",");
-                        sw.Write(item.CharmberPressure);
+                        sw.Write(item.ChamberPressure);
                         sw.Write(",");
                         sw.Write(item.Power);
                         sw.Write("\n");

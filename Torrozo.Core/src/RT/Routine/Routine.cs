@@ -57,7 +57,7 @@ namespace Torrozo.Core.RT.Routine
     /// condition goes on as soon as its action is accepted; a Wait step lasts its time. A refused
     /// action fails the routine.
     /// </summary>
-    public class SeqenecRoutine : CommonRoutine
+    public class SequenceRoutine : CommonRoutine
     {
         public static R_TRIG _trigExitMessage = new R_TRIG();
 

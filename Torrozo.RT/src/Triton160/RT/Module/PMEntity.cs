@@ -55,7 +55,7 @@ namespace Torrozo.Triton160.RT.Module
             Process,
             PreProcess,
             PostProcess,
-            RciepeAbort,
+            RecipeAbort,
             RecipeSkipStep,
             RecipePause,
             RecipeResume,
@@ -200,7 +200,7 @@ namespace Torrozo.Triton160.RT.Module
         /// every run, so their Current* properties hold whatever the last Start or LoadRecipe left
         /// there.
         /// </summary>
-        private VentRountine _ventRountine = new VentRountine(ModuleName.PM.ToString(), "Vent");
+        private VentRoutine _ventRoutine = new VentRoutine(ModuleName.PM.ToString(), "Vent");
         private PumpDownRoutine _pumpRoutine = new PumpDownRoutine(ModuleName.PM.ToString(), "Pump");
         private StopPumpRoutine _stopPumpRoutine = new StopPumpRoutine(ModuleName.PM.ToString(), "Stop Pump");
         private GasFlowRoutine _gasFlowRoutine = new GasFlowRoutine(ModuleName.PM.ToString(), "Gas Flow");
@@ -300,7 +300,7 @@ namespace Torrozo.Triton160.RT.Module
             // posts when it is done.
             Transition((int)PMState.PRE_PROCESS, (int)FSM_MSG.TIME_OUT, fPreProcess, (int)PMState.PRE_PROCESS);
             Transition((int)PMState.PRE_PROCESS, (int)MSG.Abort, fAbortPreProcess, (int)PMState.IDLE);
-            Transition((int)PMState.PRE_PROCESS, (int)MSG.RciepeAbort, fAbortPreProcess, (int)PMState.IDLE);
+            Transition((int)PMState.PRE_PROCESS, (int)MSG.RecipeAbort, fAbortPreProcess, (int)PMState.IDLE);
             // An error during pre-process runs the same abort cleanup as a user abort, but the
             // machine lands in ERROR instead of IDLE.
             Transition((int)PMState.PRE_PROCESS, (int)MSG.Error, fAbortPreProcess, (int)PMState.ERROR);
@@ -311,7 +311,7 @@ namespace Torrozo.Triton160.RT.Module
             // A recipe abort during PROCESS goes to PostProcess rather than IDLE, so the
             // post-process steps still run after an abort. An Error message goes straight to
             // ERROR.
-            Transition((int)PMState.PROCESS, (int)MSG.RciepeAbort, fAbortProcess, (int)PMState.PostProcess);
+            Transition((int)PMState.PROCESS, (int)MSG.RecipeAbort, fAbortProcess, (int)PMState.PostProcess);
             Transition((int)PMState.PROCESS, (int)MSG.RecipePause, fPauseProcess, (int)PMState.PROCESS);
             Transition((int)PMState.PROCESS, (int)MSG.RecipeResume, fResumeRecipe, (int)PMState.PROCESS);
             Transition((int)PMState.PROCESS, (int)MSG.RecipeUpdate, fUpdateRecipe, (int)PMState.PROCESS);
@@ -323,7 +323,7 @@ namespace Torrozo.Triton160.RT.Module
             Transition((int)PMState.PROCESS, (int)MSG.PostProcess, fStartPostProcess, (int)PMState.PostProcess);
             Transition((int)PMState.PostProcess, (int)FSM_MSG.TIME_OUT, fPostProcess, (int)PMState.IDLE);
             Transition((int)PMState.PostProcess, (int)MSG.Abort, fAbortPostProcess, (int)PMState.IDLE);
-            Transition((int)PMState.PostProcess, (int)MSG.RciepeAbort, fAbortPostProcess, (int)PMState.IDLE);
+            Transition((int)PMState.PostProcess, (int)MSG.RecipeAbort, fAbortPostProcess, (int)PMState.IDLE);
             // The lot-finished event and the end of the job record live in the PostProcess exit
             // handler. They are therefore sent on every exit from PostProcess, whether it
             // completed or was aborted.
@@ -340,7 +340,7 @@ namespace Torrozo.Triton160.RT.Module
             // Routine times are in milliseconds and are published as whole seconds. For example,
             // 12400 ms shows as "12".
             DATA.Subscribe(ModuleName.PM.ToString(), StateData.StepTotalRfTime.ToString(), () => (processRoutine.CurStepTotalRfTime / 1000.0).ToString("F0"));
-            DATA.Subscribe(ModuleName.PM.ToString(), StateData.StepCurrentTime.ToString(), () =>(processRoutine.CurStepElpasedTime/1000.0).ToString("F0"));
+            DATA.Subscribe(ModuleName.PM.ToString(), StateData.StepCurrentTime.ToString(), () =>(processRoutine.CurStepElapsedTime/1000.0).ToString("F0"));
             DATA.Subscribe(ModuleName.PM.ToString(), StateData.StepTotalTime.ToString(), () => (processRoutine.CurStepTotalTime/1000.0).ToString("F0"));
             DATA.Subscribe(ModuleName.PM.ToString(), StateData.Status.ToString(), () => _processStatus);
             DATA.Subscribe(ModuleName.PM.ToString(), StateData.RecipeTime.ToString(), () => RecipeElapsedTime);
@@ -498,7 +498,7 @@ namespace Torrozo.Triton160.RT.Module
             _pumpRoutine.Initialize();
             _stopPumpRoutine.Initialize();
             cyclePurgeRoutine.Initialize();
-            _ventRountine.Initialize();
+            _ventRoutine.Initialize();
             processRoutine.Initialize();
             preProcessRoutine.Initialize();
             postProcessRoutine.Initialize();
@@ -618,7 +618,7 @@ namespace Torrozo.Triton160.RT.Module
         /// Runs on a worker thread so the state machine is not blocked by the factory call. The
         /// alarm arguments are joined with "|"; for example, {"x","y"} becomes "x|y".
         /// </summary>
-        async private void MESErrorRecordAlarm(string lotId, string receipeName, object[] objs)
+        async private void MESErrorRecordAlarm(string lotId, string recipeName, object[] objs)
         {
             await System.Threading.Tasks.Task.Run(() =>
             {
@@ -648,7 +648,7 @@ namespace Torrozo.Triton160.RT.Module
                     {
                         var errorRecord = new Core.MES.SELDELIN.RequestMachineErrorRecord();
                         errorRecord.LotId = str;
-                        errorRecord.RecipeName = receipeName;
+                        errorRecord.RecipeName = recipeName;
                         errorRecord.MachineNumber = SC.GetSCString("System_SELDELINMachineNumber").Value;
                         errorRecord.MachineType = SC.GetSCString("System_SELDELINMachineType").Value;
                         errorRecord.ErrorMessage = alarmStr;
@@ -689,7 +689,7 @@ namespace Torrozo.Triton160.RT.Module
         private bool fStartVent(object[] objs)
         {
             // start vent routine
-            var state = _ventRountine.Start();
+            var state = _ventRoutine.Start();
             if (state == Result.DONE)
                 return false;
             else if (state == Result.FAIL)
@@ -703,7 +703,7 @@ namespace Torrozo.Triton160.RT.Module
         private bool fVent(object[] objs)
         {
             // monitor vent routine state
-            var state = _ventRountine.Monitor();
+            var state = _ventRoutine.Monitor();
             if (state == Result.DONE)
                 return true;
             else if (state == Result.FAIL)
@@ -716,7 +716,7 @@ namespace Torrozo.Triton160.RT.Module
         private bool fAbortVent(object[] objs)
         {
             //stop the vent routine
-            _ventRountine.Abort();
+            _ventRoutine.Abort();
             return true;
         }
 
@@ -726,7 +726,7 @@ namespace Torrozo.Triton160.RT.Module
         /// </summary>
         private bool fVentToPumping(object[] objs)
         {
-            var state = _ventRountine.Abort();
+            var state = _ventRoutine.Abort();
             if (state != Result.DONE)
             {
                 PostMsg(MSG.Error);     //change to error
@@ -1033,7 +1033,7 @@ namespace Torrozo.Triton160.RT.Module
         /// the current one and ignores the names. The work runs on a worker thread and does nothing
         /// unless the configured fab matches.
         /// </summary>
-        async private void StartJobRecord(bool startEnd, string lotId = "", string receipeName = "", string operation = "", string operatorId = "")
+        async private void StartJobRecord(bool startEnd, string lotId = "", string recipeName = "", string operation = "", string operatorId = "")
         {
             await System.Threading.Tasks.Task.Run(() =>
             {
@@ -1041,7 +1041,7 @@ namespace Torrozo.Triton160.RT.Module
                 if (fab == Fab.SELDELIN)
                 {
                     var fabAutoComm = new Core.MES.SELDELIN.SELDELINFabAuto();
-                    if (startEnd) fabAutoComm.StartJobRecord(lotId, receipeName, operation, operatorId);
+                    if (startEnd) fabAutoComm.StartJobRecord(lotId, recipeName, operation, operatorId);
                     else fabAutoComm.EndJobRecord();
                 }
             });

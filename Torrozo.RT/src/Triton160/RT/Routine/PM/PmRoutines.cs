@@ -14,7 +14,7 @@ namespace Torrozo.Triton160.RT.Routine.PM
     /// <summary>
     /// The chamber's steps that the routines share. Pressures are in mTorr.
     /// </summary>
-    public class PmRoutine : SeqenecRoutine
+    public class PmRoutine : SequenceRoutine
     {
         protected const double VentPressure = 750000;
         protected const double PurgePressure = 1000;
@@ -108,9 +108,9 @@ namespace Torrozo.Triton160.RT.Routine.PM
         }
     }
 
-    public class VentRountine : PmRoutine
+    public class VentRoutine : PmRoutine
     {
-        public VentRountine(string module, string name) : base(module, name)
+        public VentRoutine(string module, string name) : base(module, name)
         {
         }
 

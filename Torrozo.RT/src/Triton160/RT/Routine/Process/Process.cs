@@ -162,7 +162,7 @@ namespace Torrozo.Triton160.RT.Routine.Process
             }
         }
 
-        public double CurStepElpasedTime
+        public double CurStepElapsedTime
         {
             get
             {
@@ -383,7 +383,7 @@ namespace Torrozo.Triton160.RT.Routine.Process
             {
                 // The completion dialog appears only when the shared exit trigger fires. Abort
                 // dialogs always appear.
-                if (SeqenecRoutine._trigExitMessage.Q)
+                if (SequenceRoutine._trigExitMessage.Q)
                 {
                     EV.PostPopDialogMessage(Torrozo.Core.RT.Event.EventLevel.Prompt,
             string.Format(Torrozo.RT.Properties.Resources.Process_Exit_0RecipeCompletelyRun, Module),
@@ -419,7 +419,7 @@ string.Format(Torrozo.RT.Properties.Resources.Process_Exit_0RecipeWasAborted, Mo
                 ProcessRecorder.Instance.AddRecord(jobInfo.RecipeRunId, CarrierDataType.Process, totalTime, "recipe finished");
                 _processCompleteInfo = string.Format(Torrozo.RT.Properties.Resources.Process_Exit_Recipe0RNStartTime1RNEndTime2RNTotalTime3, CurrentRecipeRunningName, RecipeStartTime.ToString("yyyy/MM/dd HH:mm:ss"), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"), totalTime);
                 EV.PostMessage(Module, EventEnum.RecipeCompleted, Module, _processCompleteInfo);
-                SeqenecRoutine._trigExitMessage.CLK = true;
+                SequenceRoutine._trigExitMessage.CLK = true;
                 jobInfo.JobResult = JobStatus.Completed;
             }
             else
@@ -577,13 +577,13 @@ string.Format(Torrozo.RT.Properties.Resources.Process_Exit_0RecipeWasAborted, Mo
                                 else
                                 {
                                     int j = CurStepNum - 1;
-                                    int idxLoopStarStep = -1;
+                                    int idxLoopStartStep = -1;
 
                                     while (j >= 0)
                                     {
                                         if (_recipeStepList[j].IsLoopStartStep)
                                         {
-                                            idxLoopStarStep = j;
+                                            idxLoopStartStep = j;
                                             break;
                                         }
                                         j--;
@@ -592,9 +592,9 @@ string.Format(Torrozo.RT.Properties.Resources.Process_Exit_0RecipeWasAborted, Mo
                                     // A loop-end step with no loop-start step before it cannot be
                                     // repeated. The exception is caught below and stops the recipe
                                     // in error.
-                                    if (idxLoopStarStep == -1) throw new Exception("Loop End control error");
+                                    if (idxLoopStartStep == -1) throw new Exception("Loop End control error");
 
-                                    CurStepNum = idxLoopStarStep;
+                                    CurStepNum = idxLoopStartStep;
                                 }
                             }
                             else
