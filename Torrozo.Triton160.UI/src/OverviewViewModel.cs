@@ -980,9 +980,8 @@ namespace Triton160.UI.ViewModel
             GP5Visible = SCLocal.GasLineConfig.Gas5Enable ? Visibility.Visible : Visibility.Hidden;
             GP5Height = SCLocal.GasLineConfig.Gas5Enable ? 26 : 0;
             BoostPumpVisibility = SCLocal.PressureControlConfig.EnableBoosterPump ? Visibility.Visible : Visibility.Hidden;
-            // WPF Visibility.Visible has the value 0, so the booster pump row gets 26 only when
-            // the pump is shown. Hidden gives 0.
-            BoostPumpHeight = (byte)BoostPumpVisibility == 0 ? 26 : 0;
+            // The booster pump row gets 26 only when the pump is shown. Hidden gives 0.
+            BoostPumpHeight = BoostPumpVisibility == Visibility.Visible ? 26 : 0;
             IsBarcodeEnabled = SCLocal.BarcodeConfig.EnableBarcode;
             LotBarcodeLength = SCLocal.BarcodeConfig.MaxLotInputBarcodeLength;
             LotBarcodeMaxCount = SCLocal.BarcodeConfig.MaxLotBarcodeCount;

@@ -288,8 +288,7 @@ namespace Torrozo.Core.MES.SELDELIN
         /// </summary>
         private bool work(bool start=false,bool end=false)
         {
-            int num = 0;
-            LOG.Info("work |" + num++);
+            LOG.Info("work |0");
             if (string.IsNullOrEmpty(m_machineNumber))
                 m_machineNumber = Core.RT.SCCore.SC.GetSCString("System_SELDELINMachineNumber").Value;
             if (string.IsNullOrEmpty(m_machineType))
@@ -325,8 +324,7 @@ namespace Torrozo.Core.MES.SELDELIN
             LOG.Info("EndJobRecord|");
             if (!jobStart)
                 return;
-            if (jobStart)
-                jobStart = false;
+            jobStart = false;
             work(start:false, end: true);
             if (_thread != null)
                 _thread.Stop();
@@ -358,11 +356,10 @@ namespace Torrozo.Core.MES.SELDELIN
         {
             try
             {
-                var folderName = string.Format("{0}", "Logs");
-                DirectoryInfo directoryInfo = new DirectoryInfo(folderName);
+                DirectoryInfo directoryInfo = new DirectoryInfo("Logs");
                 // Slashes become dashes and trailing dashes are dropped, so "A/B/" gives
                 // "A-B.csv". A null lot id throws here, and the catch below logs it.
-                string fileName = m_LotId.Replace("/", "-").TrimEnd('-') + ".csv"; ;
+                string fileName = m_LotId.Replace("/", "-").TrimEnd('-') + ".csv";
                 string filePath = Path.Combine(directoryInfo.FullName, fileName);
                 LOG.Info("Export2CsvLocalFile" + filePath);
                 using (StreamWriter sw = new StreamWriter(filePath, false, System.Text.Encoding.UTF8))
@@ -420,7 +417,7 @@ namespace Torrozo.Core.MES.SELDELIN
                 if (string.IsNullOrEmpty(m_wanPanPath))
                     m_wanPanPath = Core.RT.SCCore.SC.GetSCString("System_SELDELINWanPan").Value;
 
-                string fileName = m_LotId.Replace("/", "-").TrimEnd('-') + ".csv"; ;
+                string fileName = m_LotId.Replace("/", "-").TrimEnd('-') + ".csv";
                 string filePath = Path.Combine(m_wanPanPath, fileName);
               
                 LOG.Info("Export2CsvWanPanFile" + filePath);

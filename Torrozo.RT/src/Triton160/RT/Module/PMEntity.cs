@@ -669,7 +669,6 @@ namespace Torrozo.Triton160.RT.Module
 
         public void ToggleChamberStatus()
         {
-            string msg = string.Empty;
         }
 
         public void Default()

@@ -643,8 +643,6 @@ string.Format(Torrozo.RT.Properties.Resources.Process_Exit_0RecipeWasAborted, Mo
 
             if (!IsPaused)
             {
-                string strInfo = string.Empty;
-
                 IsPaused = true;
 
                 // The interrupted state is saved so ResumeRecipe can return to it.
@@ -701,12 +699,8 @@ string.Format(Torrozo.RT.Properties.Resources.Process_Exit_0RecipeWasAborted, Mo
                 ProcessRecorder.Instance.AddRecord(PMEntity.Instance.CurrentRunningJob.RecipeRunId, CarrierDataType.FormulatedRunContinue, CurStepNum.ToString(), string.Format("工艺运行中：当前第{0}步，取消暂停", CurStepNum + 1));
                 EV.PostMessage(Module, EventEnum.RecipeResumed, Module, CurrentRecipeRunningName, CurStepNum + 1);
 
-                var curValue = (StepTimer.GetElapseTime() - _beginPauseTimer.GetElapseTime());
-                var diff = StepTimer.GetTotalTime() - curValue;
-                if (diff < 0) diff = 0;
                 // Extends the step timer by the pause length, so the time already run before the
-                // pause still counts toward the step. curValue and diff are not used by this
-                // restart.
+                // pause still counts toward the step.
                 StepTimer.Restart(StepTimer.GetTotalTime() + _beginPauseTimer.GetElapseTime());
 
 
