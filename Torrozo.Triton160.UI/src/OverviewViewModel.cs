@@ -1480,7 +1480,7 @@ namespace Triton160.UI.ViewModel
         {
             if (IsAuto)
             {
-                List<string> ListR = new List<string>(Barcodes);
+                List<string> lotList = new List<string>(Barcodes);
                 if (string.IsNullOrEmpty(this.OperatorInputText))
                 {
                     return;
@@ -1501,8 +1501,8 @@ namespace Triton160.UI.ViewModel
                 }
                 // The lot list is copied before the call, so later edits to Barcodes do not affect
                 // it.
-                if (_fabAutoComm is Torrozo.Core.MES.JC.JCFabAuto jc) { jc.m_userId = userID; jc.m_lotList = ListR; }
-                string recipeName = _fabAutoComm.GetRecipeByLot(ListR);
+                if (_fabAutoComm is Torrozo.Core.MES.JC.JCFabAuto jc) { jc.m_userId = userID; jc.m_lotList = lotList; }
+                string recipeName = _fabAutoComm.GetRecipeByLot(lotList);
 
                 AutoGetRecipe(recipeName);
             }
@@ -1519,17 +1519,17 @@ namespace Triton160.UI.ViewModel
         private void AutoGetRecipe(string recipeName)
         {
             var xml = Torrozo.Core.Util.Singleton<WcfClient>.Instance.Recipe.GetXmlRecipeList(ModuleName.Triton, false);
-            List<string> _list = GetRecipes(xml);
+            List<string> recipes = GetRecipes(xml);
 
             // The host-provided name must be an existing Triton recipe. An empty list and an
             // unknown name are reported separately.
-            if (_list.Count == 0)
+            if (recipes.Count == 0)
             {
                 WPFMessageBox.ShowError("请先创建Recipe");
                 return;
             }
 
-            if (!_list.Contains(recipeName))
+            if (!recipes.Contains(recipeName))
             {
                 WPFMessageBox.ShowError(recipeName + "不存在,请确认");
                 return;
@@ -1545,7 +1545,7 @@ namespace Triton160.UI.ViewModel
 
         public static List<string> GetRecipes(string xml)
         {
-            List<string> _list = new List<string>();
+            List<string> recipes = new List<string>();
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(xml);
             // The recipe list is read from the document's first node. The name is the first
@@ -1554,9 +1554,9 @@ namespace Triton160.UI.ViewModel
             XmlNodeList children = root.ChildNodes;
             foreach (XmlNode item in children)
             {
-                _list.Add(item.Attributes[0].InnerText);
+                recipes.Add(item.Attributes[0].InnerText);
             }
-            return _list;
+            return recipes;
         }
     }
 }

@@ -94,9 +94,9 @@ namespace Torrozo.Core.MES.JC
                    var result = HttpClient.HttpPost(URL, parameters);
                    if (result != "")  //判断是否有响应数据
                    {
-                       var Data = JsonConvert.DeserializeObject<LotInformation>(result); //获取响应数据（json）
+                       var lotInformation = JsonConvert.DeserializeObject<LotInformation>(result); //获取响应数据（json）
 
-                       m_lotInformationList.Add(Data);
+                       m_lotInformationList.Add(lotInformation);
                    }
                });
                 // The recipe comes from the first stored reply. With nothing stored, the index

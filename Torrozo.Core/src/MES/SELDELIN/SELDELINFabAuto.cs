@@ -95,7 +95,7 @@ namespace Torrozo.Core.MES.SELDELIN
         /// until the current job ends.
         /// </summary>
         private static bool jobStart = false;
-        private static PeriodicJob _thread;
+        private static PeriodicJob _timer;
         private static string m_LotId;
         private static string m_RecipeName;
         /// <summary>
@@ -271,8 +271,8 @@ namespace Torrozo.Core.MES.SELDELIN
             work(start: true, end: false);
          
             // 30000 ms = 30 s between timer samples.
-            _thread = new PeriodicJob(30000, OnTimer, "DBJob", true);
-            _thread.Start();
+            _timer = new PeriodicJob(30000, OnTimer, "DBJob", true);
+            _timer.Start();
             return true;
 
         }
@@ -326,8 +326,8 @@ namespace Torrozo.Core.MES.SELDELIN
                 return;
             jobStart = false;
             work(start:false, end: true);
-            if (_thread != null)
-                _thread.Stop();
+            if (_timer != null)
+                _timer.Stop();
 
             saveToWanpan();
         }
