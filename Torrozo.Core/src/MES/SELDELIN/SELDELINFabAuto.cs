@@ -109,7 +109,6 @@ namespace Torrozo.Core.MES.SELDELIN
         private static string m_operatorId;
         private static List<JobRecord> records;
         private static Task _export;
-        private static string dateTimeStr;
 
         /// <summary>
         /// Returns null when the reply is empty or cannot be parsed. Because HttpGet returns
@@ -341,7 +340,6 @@ namespace Torrozo.Core.MES.SELDELIN
         {
             await (_export = Task.Run(() =>
             {
-                dateTimeStr = DateTime.Now.ToString("yyyyMMddHHmm");
                 Export2CsvLocalFile();
                 Export2CsvWanPanFile();
                 records.Clear();
