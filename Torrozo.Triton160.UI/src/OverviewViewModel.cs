@@ -1265,14 +1265,14 @@ namespace Triton160.UI.ViewModel
 
                     if (rfMatchMode == RfMatchModeProcess.Preset)
                     {
-                        // The match mode is sent as an integer, 1 for Preset and 0 for Hold.
-                        Triton160UiSystem.Instance.WCF.Invoker.DoOperation(TritonOperation.DoDeviceOperation.ToString(), TritonDevice.Rf.ToString(), AITRfOperation.ChangeMatchMode.ToString(), 1);
+                        // The match mode is sent as its integer value.
+                        Triton160UiSystem.Instance.WCF.Invoker.DoOperation(TritonOperation.DoDeviceOperation.ToString(), TritonDevice.Rf.ToString(), AITRfOperation.ChangeMatchMode.ToString(), (int)RfMatchModeProcess.Preset);
                         Triton160UiSystem.Instance.WCF.Invoker.DoOperation(TritonOperation.DoDeviceOperation.ToString(), TritonDevice.Rf.ToString(), AITRfOperation.ChangeMatchPositionC1Setpoint.ToString(), c1Position.ToString());
                         Triton160UiSystem.Instance.WCF.Invoker.DoOperation(TritonOperation.DoDeviceOperation.ToString(), TritonDevice.Rf.ToString(), AITRfOperation.ChangeMatchPositionC2Setpoint.ToString(), c2Position.ToString());
                     }
                     else
                     {
-                        Triton160UiSystem.Instance.WCF.Invoker.DoOperation(TritonOperation.DoDeviceOperation.ToString(), TritonDevice.Rf.ToString(), AITRfOperation.ChangeMatchMode.ToString(), 0);
+                        Triton160UiSystem.Instance.WCF.Invoker.DoOperation(TritonOperation.DoDeviceOperation.ToString(), TritonDevice.Rf.ToString(), AITRfOperation.ChangeMatchMode.ToString(), (int)RfMatchModeProcess.Hold);
                     }
                     Triton160UiSystem.Instance.WCF.Invoker.DoOperation(TritonOperation.StartRfPower.ToString(), time);
                 }
